@@ -1,0 +1,18 @@
+using System.Drawing;
+using System.Linq;
+
+namespace BraviDor.Data.XmlPersistor.Utilities.Collection
+{
+    public static class CollectionIconResolver
+    {
+        public static Image GetCollectionImage(BraviDor.Data.Collection collection, DataManager manager)
+        {
+            var par = manager.Environment.EventMap.FirstOrDefault(e => e.Id == collection.EventMapId);
+            if (par == null)
+            {
+                return null;
+            }
+            return par.GetIcon();
+        }
+    }
+}
