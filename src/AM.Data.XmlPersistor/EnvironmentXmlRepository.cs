@@ -7,7 +7,6 @@ using BraviDor.Data.BusinessObjects.Mapper.TargetedMapping;
 using BraviDor.Data.Dashboard;
 using BraviDor.Data.Domain.Actions.Import;
 using BraviDor.Data.Domain.Actions.Licensing;
-using BraviDor.Data.Domain.Actions.Targeting;
 using BraviDor.Data.Domain.Icons;
 using BraviDor.Data.Domain.Models;
 using BraviDor.Data.Domain.Models.Lightweight;
@@ -18,11 +17,10 @@ using BraviDor.Data.FileLocking;
 using BraviDor.Data.Import;
 using BraviDor.Data.Maintenance;
 using BraviDor.Data.Notification;
-using BraviDor.Data.Targeting;
 using BraviDor.Data.Threading;
 using BraviDor.Data.Types;
 using BraviDor.Data.Types.Import;
-using BraviDor.Data.Utilities.Icon;
+using BraviDor.Data.XmlPersistor.Utilities.Icon;
 using BraviDor.Data.XmlPersistor.Utilities;
 using BraviDor.Data.XmlPersistor.Utilities.Collection;
 using BraviDor.Data.XmlPersistor.Utilities.Filters;
@@ -329,7 +327,7 @@ public class EnvironmentXmlRepository : IAMRepository
     public IList<string> GetComputerStatusXmlFilePaths(Guid environmentId)
     {
         var monitoringFolderInfo = new DirectoryInfo(
-            $"{GetCentralPathFromRegistry()}\\{environmentId.ToString()}\\monitoring\\systems");
+            $"{GetCentralPathFromRegistry()}/{environmentId.ToString()}/monitoring/systems");
 
         return monitoringFolderInfo.GetFiles("*.xml", SearchOption.AllDirectories)
             .Select(fileInfo => fileInfo.FullName)
@@ -373,12 +371,12 @@ public class EnvironmentXmlRepository : IAMRepository
     {
         var fileInfo = new FileInfo(file.Path);
         return System.IO.Path.Combine(System.IO.Path.Combine(
-            $"{GetCentralPathFromRegistry()}\\{environmentId.ToString()}\\config\\files",
+            $"{GetCentralPathFromRegistry()}/{environmentId.ToString()}/config/files",
             file.Id.ToString()), fileInfo.Name);
     }
 
     public string GetPath(Folder folder, Guid environmentId) => System.IO.Path.Combine(
-        $"{GetCentralPathFromRegistry()}\\{environmentId.ToString()}\\config\\files",
+        $"{GetCentralPathFromRegistry()}/{environmentId.ToString()}/config/files",
         folder.Id.ToString());
 
     #endregion
@@ -1193,7 +1191,7 @@ public class EnvironmentXmlRepository : IAMRepository
     {
         XDocument document = null;
         var path =
-            $"{_manager.AMFileShare}\\{_manager.EnvironmentId}\\config\\actions\\{location}.xml";
+            $"{_manager.AMFileShare}/{_manager.EnvironmentId}/config/actions/{location}.xml";
 
         if (File.Exists(path))
         {
@@ -1206,7 +1204,7 @@ public class EnvironmentXmlRepository : IAMRepository
     public string GetExternalActionPath(string location, string filename)
     {
         return System.IO.Path.Combine(
-            $"{_manager.AMFileShare}\\{_manager.EnvironmentId}\\config\\actions\\{location}",
+            $"{_manager.AMFileShare}/{_manager.EnvironmentId}/config/actions/{location}",
             filename);
     }
 
@@ -1418,7 +1416,7 @@ public class EnvironmentXmlRepository : IAMRepository
             case ImportedFolder folder:
             {
                 var fullFilePath = GetImportedFolderPath(folder);
-                return File.Exists(fullFilePath) ? fullFilePath : string.Empty;
+                return Directory.Exists(fullFilePath) ? fullFilePath : string.Empty;
             }
             default:
                 return string.Empty;

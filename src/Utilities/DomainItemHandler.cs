@@ -15,14 +15,14 @@ namespace BraviDor.Data.XmlPersistor.Utilities
   /// </summary>
   public class DomainItemHandler
   {
-    private readonly Automation.Data.Entities.DataManager _manager;
+    private readonly DataManager _manager;
     private List<IDomainItem> _domainItems;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="DomainItemHandler"/> class.
     /// </summary>
     /// <param name="manager">The DataManager instance which contains all environment information.</param>
-    public DomainItemHandler(Automation.Data.Entities.DataManager manager)
+    public DomainItemHandler(DataManager manager)
     {
       _manager = manager;
       _domainItems = new List<IDomainItem>();

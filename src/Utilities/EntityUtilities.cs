@@ -5,9 +5,9 @@ namespace BraviDor.Data.XmlPersistor.Utilities
 {
   internal class EntityUtilities
   {
-    private readonly Automation.Data.Entities.DataManager _manager;
+    private readonly DataManager _manager;
 
-    internal EntityUtilities(Automation.Data.Entities.DataManager manager) => _manager = manager;
+    internal EntityUtilities(DataManager manager) => _manager = manager;
 
     /// <summary>
     /// Gets the collection.
@@ -21,20 +21,20 @@ namespace BraviDor.Data.XmlPersistor.Utilities
     /// </summary>
     /// <param name="id">The layer ID.</param>
     /// <returns>A <see cref="BraviDor.Data.Layer"/> entity if found; otherwise <code>null</code></returns>
-    public Layer GetLayer(Guid id) => _manager.Environment.Layers.FirstOrDefault(item => item.Id == id);
+    public BraviDor.Data.Layer GetLayer(Guid id) => _manager.Environment.Layers.FirstOrDefault(item => item.Id == id);
 
     /// <summary>
     /// Gets the package.
     /// </summary>
     /// <param name="id">The package ID.</param>
     /// <returns>A <see cref="BraviDor.Data.Package"/> entity if found; otherwise <code>null</code></returns>
-    public Package GetPackage(Guid id) => _manager.Environment.Packages.FirstOrDefault(p => p.Id == id);
+    public BraviDor.Data.Package GetPackage(Guid id) => _manager.Environment.Packages.FirstOrDefault(p => p.Id == id);
 
     /// <summary>
     /// Gets all packages.
     /// </summary>
     /// <returns>A list of <see cref="BraviDor.Data.Package"/> entities.</returns>
-    public List<Package> GetAllPackages() => _manager.Environment.Packages;
+    public List<BraviDor.Data.Package> GetAllPackages() => _manager.Environment.Packages;
 
     /// <summary>
     /// Gets the package category.

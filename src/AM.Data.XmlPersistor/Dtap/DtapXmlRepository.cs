@@ -4,7 +4,6 @@ using BraviDor.Data.Configuration;
 using BraviDor.Data.Domain.Models.Environment;
 using BraviDor.Data.Domain.Persistence;
 using BraviDor.Data.XmlPersistor.Dtap.Utilities;
-using BraviDor.Data.XmlPersistor.Logger;
 using EnvironmentDataManager = AM.Data.Manager.Environments.EnvironmentDataManager;
 using BusinessObjectsMapper = BraviDor.Data.BusinessObjects.Mapper;
 

@@ -6,6 +6,7 @@ using BraviDor.Data.Types;
 using BraviDor.Licensing.AMLicenseReader.Exceptions;
 using System;
 using System.Collections.Generic;
+using EnvironmentDataManager = AM.Data.Manager.Environments.EnvironmentDataManager;
 
 namespace BraviDor.Data.XmlPersistor.Utilities.Environment
 {

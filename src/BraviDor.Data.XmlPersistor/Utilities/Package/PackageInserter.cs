@@ -4,6 +4,7 @@ using System;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using EnvironmentDataManager = AM.Data.Manager.Environments.EnvironmentDataManager;
 
 namespace BraviDor.Data.XmlPersistor.Utilities.Package
 {
@@ -99,8 +100,8 @@ namespace BraviDor.Data.XmlPersistor.Utilities.Package
 
         private void MoveFiles(System.Guid packageId, System.Guid originEnvironmentId)
         {
-            var oldFilesPath = $"{_dataManager.AMFileShare}\\{originEnvironmentId}\\config\\packages\\{packageId}\\Files";
-            var newFilesPath = $"{_dataManager.AMFileShare}\\{_dataManager.EnvironmentId}\\config\\packages\\{packageId}\\Files";
+            var oldFilesPath = $"{_dataManager.AMFileShare}/{originEnvironmentId}/config/packages/{packageId}/Files";
+            var newFilesPath = $"{_dataManager.AMFileShare}/{_dataManager.EnvironmentId}/config/packages/{packageId}/Files";
             if (!Directory.Exists(oldFilesPath)) return;
             if (!Directory.Exists(newFilesPath))
             {
@@ -120,8 +121,8 @@ namespace BraviDor.Data.XmlPersistor.Utilities.Package
 
         private void MoveActionItems(System.Guid packageId, System.Guid originEnvironmentId)
         {
-            var oldActionItemsPath = $"{_dataManager.AMFileShare}\\{originEnvironmentId}\\config\\packages\\{packageId}\\AI";
-            var newActionItemsPath = $"{_dataManager.AMFileShare}\\{_dataManager.EnvironmentId}\\config\\packages\\{packageId}\\AI";
+            var oldActionItemsPath = $"{_dataManager.AMFileShare}/{originEnvironmentId}/config/packages/{packageId}/AI";
+            var newActionItemsPath = $"{_dataManager.AMFileShare}/{_dataManager.EnvironmentId}/config/packages/{packageId}/AI";
             if (!Directory.Exists(oldActionItemsPath)) return;
             if (!Directory.Exists(newActionItemsPath))
             {

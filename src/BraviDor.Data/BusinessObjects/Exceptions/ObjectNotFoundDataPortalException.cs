@@ -1,0 +1,8 @@
+namespace BraviDor.Data.BusinessObjects.Exceptions;
+
+public class ObjectNotFoundDataPortalException : Exception
+{
+    public ObjectNotFoundDataPortalException() : base("The requested object was not found.")
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System.Drawing;
+
+namespace BraviDor.Data.BusinessObjects;
+
+public interface IAmIcon
+{
+    Image Image { get; }
+
+    bool IsEmpty { get; }
+}

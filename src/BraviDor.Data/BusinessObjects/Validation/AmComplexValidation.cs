@@ -1,0 +1,7 @@
+using BraviDor.Data.Domain.Validation;
+
+namespace BraviDor.Data.BusinessObjects.Validation;
+
+public class AmComplexValidation : IComplexValidationContainer
+{
+}
