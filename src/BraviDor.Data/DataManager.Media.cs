@@ -1,6 +1,7 @@
 using BraviDor.Data.Dashboard;
 using BraviDor.Data.Maintenance;
 using BraviDor.Data.Managers.Models;
+using BraviDor.Data.XmlPersistor.Utilities.Media;
 
 namespace BraviDor.Data;
 
@@ -30,7 +31,29 @@ public partial class DataManager
 
     #region Media
 
-    public MediaInfo ReadMediaInfo(string mediaInfoXmlDir, bool readRevisions) => throw new NotImplementedException();
+    public MediaPathResolver MediaPathResolver => new(AMFileShare);
+
+    /// <summary>Reads every media of the installation, with its revisions.</summary>
+    public List<MediaInfo> ReadMedia()
+    {
+        var mediaPath = MediaPathResolver.MediaPath;
+        return !Directory.Exists(mediaPath)
+            ? new List<MediaInfo>()
+            : Directory.GetDirectories(mediaPath).Where(d => System.IO.File.Exists(Path.Combine(d, "media.xml")))
+                .Select(d => ReadMediaInfo(d, true)).Where(m => m != null).ToList();
+    }
+
+    /// <summary>Reads the media.xml of a media folder; without its revisions unless asked.</summary>
+    public MediaInfo ReadMediaInfo(string mediaInfoXmlDir, bool readRevisions)
+    {
+        var mediaInfo = TryReadXml<MediaInfo>(Path.Combine(mediaInfoXmlDir, "media.xml"));
+        if (mediaInfo != null && !readRevisions)
+        {
+            mediaInfo.Revisions.Clear();
+        }
+
+        return mediaInfo;
+    }
 
     public string GetMediaFolder(MediaInfo mediaInfo, string pathToRevision, bool create) => throw new NotImplementedException();
 

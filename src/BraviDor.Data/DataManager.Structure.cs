@@ -1,6 +1,4 @@
 using BraviDor.Data.Auditing;
-using BraviDor.Data.Managers.Models;
-using BraviDor.Data.XmlPersistor.Utilities.Media;
 
 namespace BraviDor.Data;
 
@@ -67,14 +65,6 @@ public partial class DataManager
     public void EditUserTargetedLayer(Guid userTargetedLayerId) => throw new NotImplementedException();
 
     public void DeleteUserTargetedLayer(Guid userTargetedLayerId) => throw new NotImplementedException();
-
-    #endregion
-
-    #region Media
-
-    public MediaPathResolver MediaPathResolver => new(AMFileShare);
-
-    public List<MediaInfo> ReadMedia() => throw new NotImplementedException();
 
     #endregion
 }

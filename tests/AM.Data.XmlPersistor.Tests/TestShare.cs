@@ -25,8 +25,16 @@ public sealed class TestShare : IDisposable
         return id;
     }
 
-    public EnvironmentXmlRepository Open(Guid environmentId, string user = "tester") =>
-        EnvironmentXmlRepository.FromEnvironmentId(environmentId, user);
+    /// <summary>Registers the environments of the share, as a caller starts the library, and returns the environment's repository.</summary>
+    public EnvironmentXmlRepository Open(Guid environmentId)
+    {
+        var container = DataManagerContainer.CreateDataManagerContainer();
+        container.RegisterExistingEnvironments();
+        return (EnvironmentXmlRepository)container.GetById(environmentId).Repository;
+    }
+
+    /// <summary>Reads the environment from the share again, apart from the registered repository.</summary>
+    public EnvironmentXmlRepository Reread(Guid environmentId) => EnvironmentXmlRepository.FromEnvironmentId(environmentId);
 
     public string EnvironmentFile(Guid environmentId, params string[] parts) =>
         System.IO.Path.Combine(new[] { Path, environmentId.ToString() }.Concat(parts).ToArray());
