@@ -13,6 +13,8 @@ public interface IAmVariable
 
 public class AmVariable : IAmVariable
 {
+    private Guid _originId;
+
     private AmVariable()
     {
     }
@@ -23,9 +25,13 @@ public class AmVariable : IAmVariable
 
     public string Name { get; set; }
 
-    /// <summary>Id of the package or plugin the variable belongs to.</summary>
+    /// <summary>Id of the package or plugin the variable belongs to; the parent's id until it is set.</summary>
     [MapTo("ParentId")]
-    public Guid OriginId { get; set; }
+    public Guid OriginId
+    {
+        get => _originId == Guid.Empty && Parent != null ? Parent.Id : _originId;
+        set => _originId = value;
+    }
 
     public IAMObject Parent { get; set; }
 
