@@ -1,4 +1,6 @@
 using BraviDor.Data;
+using BraviDor.Data.Domain.Models;
+using BraviDor.Data.Threading;
 using BraviDor.Data.XmlPersistor;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -39,5 +41,37 @@ public sealed class TestShare : IDisposable
     public string EnvironmentFile(Guid environmentId, params string[] parts) =>
         System.IO.Path.Combine(new[] { Path, environmentId.ToString() }.Concat(parts).ToArray());
 
+    public static AmLayer AddLayer(EnvironmentXmlRepository repo, Guid environmentId, string name, params AmPackage[] packages)
+    {
+        var layer = AmLayer.NewLayer(environmentId);
+        (layer.Id, layer.Name) = (Guid.NewGuid(), name);
+        layer.LayerPackages.AddRange(packages.Select(p => new AmLayerPackage { Package = p }));
+        repo.AddLayer(layer);
+        return layer;
+    }
+
+    public static AmCollection AddCollection(EnvironmentXmlRepository repo, Guid environmentId, string name, params AmLayer[] layers)
+    {
+        var collection = AmCollection.NewCollection(environmentId);
+        (collection.Id, collection.Name) = (Guid.NewGuid(), name);
+        collection.CollectionLayers.AddRange(layers.Select(l => new AmCollectionLayer { Layer = l }));
+        repo.AddCollection(collection);
+        return collection;
+    }
+
     public void Dispose() => Directory.Delete(Path, true);
+}
+
+/// <summary>Records each report at once (Progress&lt;T&gt; reports later, on the thread pool).</summary>
+public sealed class RecordingProgress : IProgress<ProgressInfo>
+{
+    public List<ProgressInfo> Reports { get; } = new();
+
+    public Action OnReport { get; set; }
+
+    public void Report(ProgressInfo value)
+    {
+        Reports.Add(value);
+        OnReport?.Invoke();
+    }
 }

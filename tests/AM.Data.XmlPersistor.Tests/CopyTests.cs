@@ -1,0 +1,153 @@
+using BraviDor.Data;
+using BraviDor.Data.BusinessObjects.Cloning;
+using BraviDor.Data.Domain.Models;
+using BraviDor.Data.Threading;
+using BraviDor.Data.Types;
+using BraviDor.Data.Types.Import;
+using BraviDor.Data.XmlPersistor;
+using Xunit;
+
+namespace AM.Data.XmlPersistor.Tests;
+
+public class CopyTests
+{
+    /// <summary>Adds a package whose action item holds a file imported from the temporary folder.</summary>
+    internal static AmPackage AddPackageWithFile(EnvironmentXmlRepository repo, Guid environmentId, string name = "Office")
+    {
+        var package = PackageTests.NewPackage(environmentId, name);
+        repo.AddPackage(package);
+        System.IO.File.WriteAllText(AmTemp.NewTempFile("setup.txt"), "setup");
+        var file = repo.ImportFile("setup.txt", "*.txt;*.msi", package.Id, Guid.NewGuid());
+        var variable = AmVariable.NewAmVariable(environmentId);
+        (variable.Id, variable.Name, variable.Value, variable.Type) = (Guid.NewGuid(), "Setup", file, typeof(ImportedFile));
+        package = repo.GetPackage(package.Id);
+        package.AllActionSets[0].ActionItems[0].Variables.Add(variable);
+        repo.UpdatePackage(package);
+        return repo.GetPackage(package.Id);
+    }
+
+    private static ImportedFile FileOf(AmPackage package) => (ImportedFile)package.AllActionSets[0].ActionItems[0].Variables[0].Value;
+
+    [Fact]
+    public void FilesAndFoldersAreImportedAndDeleted()
+    {
+        using var share = new TestShare();
+        var id = share.AddEnvironment();
+        var repo = share.Open(id);
+        var packageId = Guid.NewGuid();
+        System.IO.File.WriteAllText(AmTemp.NewTempFile("readme.pdf"), "pdf");
+        var folder = Directory.CreateTempSubdirectory("am-folder-");
+        System.IO.File.WriteAllText(Path.Combine(folder.FullName, "a.txt"), "a");
+
+        Assert.Throws<ArgumentException>(() => repo.ImportFile("readme.pdf", "*.txt", packageId, Guid.NewGuid()));
+        var file = repo.ImportFile("readme.pdf", "Documents (*.pdf)|*.pdf", packageId, Guid.NewGuid());
+        var importedFolder = repo.ImportFolder(folder.FullName, packageId, Guid.NewGuid());
+
+        Assert.Equal("pdf", System.IO.File.ReadAllText(repo.GetImportedFileSystemObjectPath(file)));
+        Assert.Equal(repo.GetImportedFilePath(file), repo.GetImportedFileOrFolderPath(file));
+        Assert.True(System.IO.File.Exists(Path.Combine(repo.GetImportedFileOrFolderPath(importedFolder), "a.txt")));
+        repo.DeleteImportedFile(file);
+        repo.DeleteImportedFolder(importedFolder);
+        Assert.Equal((string.Empty, string.Empty), (repo.GetImportedFileOrFolderPath(file), repo.GetImportedFileOrFolderPath(importedFolder)));
+    }
+
+    [Fact]
+    public void DroppingAnActionItemDeletesItsImportedFileAndReplacingPointsAtACopy()
+    {
+        using var share = new TestShare();
+        var id = share.AddEnvironment();
+        var repo = share.Open(id);
+        var package = AddPackageWithFile(repo, id);
+        var target = PackageTests.NewPackage(id, "Visio");
+        repo.AddPackage(target);
+
+        var originalFile = FileOf(package);
+        var actionItem = package.AllActionSets[0].ActionItems[0];
+        repo.ReplaceImportedVariables(actionItem, target.Id);
+        var copy = (ImportedFile)actionItem.Variables[0].Value;
+        Assert.Equal(target.Id, copy.PackageId);
+        Assert.Equal("setup", System.IO.File.ReadAllText(repo.GetImportedFilePath(copy)));
+
+        var original = repo.GetPackage(package.Id);
+        original.AllActionSets[0].ActionItems.Clear();
+        repo.UpdatePackage(original);
+        Assert.False(System.IO.File.Exists(repo.GetImportedFilePath(originalFile)));
+        Assert.True(System.IO.File.Exists(repo.GetImportedFilePath(copy)));
+    }
+
+    [Fact]
+    public async Task PackagesLayersAndCollectionsAreCopiedAndDuplicated()
+    {
+        using var share = new TestShare();
+        var id = share.AddEnvironment();
+        var repo = share.Open(id);
+        var package = AddPackageWithFile(repo, id);
+        var layer = TestShare.AddLayer(repo, id, "Base", package);
+        var collection = TestShare.AddCollection(repo, id, "Sales", layer);
+
+        var duplicate = repo.DuplicatePackage(package);
+        var copyId = Guid.NewGuid();
+        repo.CopyAmObject(package, "Office copy", copyId);
+        repo.CopyAmObject(layer, "Base copy", Guid.NewGuid());
+        var progress = new RecordingProgress();
+        await repo.CopyAmObjectTask(collection, "Sales copy", Guid.NewGuid(), new AMProgress(progress), CancellationToken.None);
+        Assert.Equal(100, progress.Reports.Single().Percentage);
+
+        var read = share.Reread(id);
+        Assert.Equal("Office (1)", duplicate.Name);
+        foreach (var copy in new[] { read.GetPackage(duplicate.Id), read.GetPackage(copyId) })
+        {
+            Assert.Equal(copy.Id, FileOf(copy).PackageId);
+            Assert.Equal("setup", System.IO.File.ReadAllText(read.GetImportedFilePath(FileOf(copy))));
+            Assert.Single(copy.GlobalVariables);
+        }
+
+        Assert.Equal(package.Id, read.GetAllLayers().Single(l => l.Name == "Base copy").LayerPackages.Single().Package.Id);
+        Assert.Equal(layer.Id, read.GetAllCollections().Single(c => c.Name == "Sales copy").CollectionLayers.Single().Layer.Id);
+    }
+
+    [Fact]
+    public void LocalClonesApplyTheCallersChangesAndAFailedOneLeavesNothingBehind()
+    {
+        using var share = new TestShare();
+        var id = share.AddEnvironment();
+        var repo = share.Open(id);
+        var package = AddPackageWithFile(repo, id);
+        var layer = TestShare.AddLayer(repo, id, "Base", package);
+
+        var clone = package.Clone();
+        (clone.Id, clone.Name, clone.CloneDetails) = (Guid.NewGuid(), "Office clone", new CloneDetails { IsClone = true, OriginalObject = package });
+        repo.AddPackage(clone);
+        var layerClone = AmLayer.NewLayer(id);
+        (layerClone.Id, layerClone.Name, layerClone.CloneDetails) = (Guid.NewGuid(), "Base clone", new CloneDetails { IsClone = true, OriginalObject = layer });
+        repo.AddLayer(layerClone);
+
+        var read = share.Reread(id);
+        Assert.Equal("Office clone", read.GetPackage(clone.Id).Name);
+        Assert.Equal("Base clone", read.GetLayer(layerClone.Id).Name);
+
+        var failing = package.Clone();
+        (failing.Id, failing.CloneDetails) = (Guid.NewGuid(), new CloneDetails { IsClone = true, OriginalObject = package });
+        failing.PrivateVariables[0].Value = new Uri("file:///not/serializable");
+        Assert.ThrowsAny<InvalidOperationException>(() => repo.AddPackage(failing));
+        Assert.Null(share.Reread(id).GetPackage(failing.Id));
+        Assert.False(Directory.Exists(share.EnvironmentFile(id, "config", "packages", failing.Id.ToString())));
+    }
+
+    [Fact]
+    public void AForeignPackageCloneBringsItsFilesActionItemsAndVariables()
+    {
+        using var share = new TestShare();
+        var originId = share.AddEnvironment("Test");
+        var targetId = share.AddEnvironment("Production");
+        var package = AddPackageWithFile(share.Open(originId), originId);
+        package.CloneDetails = new CloneDetails { IsClone = true, IsForeignClone = true, OriginalObject = package, OriginEnvironment = new AMObject(originId, "Test") };
+
+        share.Open(targetId).AddPackage(package);
+
+        var read = share.Reread(targetId);
+        var clone = read.GetPackage(package.Id);
+        Assert.Equal("setup", System.IO.File.ReadAllText(read.GetImportedFilePath(FileOf(clone))));
+        Assert.Equal((1, 1), (clone.GlobalVariables.Count, clone.PrivateVariables.Count));
+    }
+}
