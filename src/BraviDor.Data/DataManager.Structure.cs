@@ -45,7 +45,10 @@ public partial class DataManager
 
     #region Collections
 
-    /// <summary>Throws when the collection would be its own ancestor or another collection holds its name.</summary>
+    /// <summary>
+    /// Throws when the collection would be its own ancestor or another collection holds its name;
+    /// a refused collection of the environment is read back from its file first.
+    /// </summary>
     public void ValidateCollection(Collection collection, bool isNew)
     {
         var visited = new HashSet<Guid>();
@@ -54,14 +57,27 @@ public partial class DataManager
         {
             if (parentId == collection.Id)
             {
-                throw new InvalidOperationException($"The collection {collection.Name} can't be its own ancestor.");
+                RefuseCollection(collection, $"The collection {collection.Name} can't be its own ancestor.");
             }
         }
 
         if (Environment.Collections.Any(c => c.Name == collection.Name && (isNew || c.Id != collection.Id)))
         {
-            throw new InvalidOperationException($"A collection named {collection.Name} already exists.");
+            RefuseCollection(collection, $"A collection named {collection.Name} already exists.");
         }
+    }
+
+    private void RefuseCollection(Collection collection, string message)
+    {
+        var index = Environment.Collections.IndexOf(collection);
+        var path = GetObjectPath("collections", collection.Id);
+        if (index >= 0 && System.IO.File.Exists(path))
+        {
+            Environment.Collections[index] = FileUtilities.ReadXml<Collection>(path);
+            LinkReferences();
+        }
+
+        throw new InvalidOperationException(message);
     }
 
     public void AddCollection(Collection collection)

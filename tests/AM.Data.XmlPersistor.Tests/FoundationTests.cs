@@ -83,13 +83,14 @@ public class FoundationTests
         Assert.Equal("Default environment", container.GetById(Guid.Empty).EnvironmentName);
 
         var id = Guid.NewGuid();
-        container.Register(EnvironmentManager.GetEnvironmentManager(new AMObject(id, "Old"), new DefaultAMPersistor()));
-        container.Register(EnvironmentManager.GetEnvironmentManager(new AMObject(id, "Acceptance"), new DefaultAMPersistor()));
+        var (oldName, name) = ($"Old {id}", $"Acceptance {id}");
+        container.Register(EnvironmentManager.GetEnvironmentManager(new AMObject(id, oldName), new DefaultAMPersistor()));
+        container.Register(EnvironmentManager.GetEnvironmentManager(new AMObject(id, name), new DefaultAMPersistor()));
 
-        Assert.Equal("Acceptance", container.GetById(id).EnvironmentName);
-        Assert.Equal(id, container.GetByName("Acceptance").EnvironmentId);
+        Assert.Equal(name, container.GetById(id).EnvironmentName);
+        Assert.Equal(id, container.GetByName(name).EnvironmentId);
         Assert.NotEqual(Guid.Empty, container.Current.EnvironmentId);
-        Assert.Throws<EnvironmentDoesntExistException>(() => container.GetByName("Old"));
+        Assert.Throws<EnvironmentDoesntExistException>(() => container.GetByName(oldName));
 
         container.Unregister(id);
         var error = Assert.Throws<EnvironmentDoesntExistException>(() => container.GetById(id));

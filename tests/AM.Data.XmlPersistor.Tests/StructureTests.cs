@@ -87,6 +87,7 @@ public sealed class StructureTests : IDisposable
         Assert.Equal("All", Assert.Single(Reread().GetAllCollectionsLightweight(child.EventMapId)).Parent.Name);
         parent.ParentId = child.Id;
         Assert.Throws<InvalidOperationException>(() => repo.UpdateCollection(parent));
+        Assert.Null(repo.GetCollectionLightweight(parent.Id).Parent);
         Assert.Throws<InvalidOperationException>(() => AddCollection("Desktops"));
     }
 
