@@ -1,11 +1,7 @@
-using BraviDor.Data;
+using File = System.IO.File;
 using BraviDor.Data.BusinessObjects.Cloning;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Threading;
 using BraviDor.Data.Types;
 using BraviDor.Data.Types.Import;
-using BraviDor.Data.XmlPersistor;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 
@@ -16,7 +12,7 @@ public class CopyTests
     {
         var package = PackageTests.NewPackage(environmentId, name);
         repo.AddPackage(package);
-        System.IO.File.WriteAllText(AmTemp.NewTempFile("setup.txt"), "setup");
+        File.WriteAllText(AmTemp.NewTempFile("setup.txt"), "setup");
         var file = repo.ImportFile("setup.txt", "*.txt;*.msi", package.Id, Guid.NewGuid());
         var variable = AmVariable.NewAmVariable(environmentId);
         (variable.Id, variable.Name, variable.Value, variable.Type) = (Guid.NewGuid(), "Setup", file, typeof(ImportedFile));
@@ -35,17 +31,17 @@ public class CopyTests
         var id = share.AddEnvironment();
         var repo = share.Open(id);
         var packageId = Guid.NewGuid();
-        System.IO.File.WriteAllText(AmTemp.NewTempFile("readme.pdf"), "pdf");
+        File.WriteAllText(AmTemp.NewTempFile("readme.pdf"), "pdf");
         var folder = Directory.CreateTempSubdirectory("am-folder-");
-        System.IO.File.WriteAllText(Path.Combine(folder.FullName, "a.txt"), "a");
+        File.WriteAllText(Path.Combine(folder.FullName, "a.txt"), "a");
 
         Assert.Throws<ArgumentException>(() => repo.ImportFile("readme.pdf", "*.txt", packageId, Guid.NewGuid()));
         var file = repo.ImportFile("readme.pdf", "Documents (*.pdf)|*.pdf", packageId, Guid.NewGuid());
         var importedFolder = repo.ImportFolder(folder.FullName, packageId, Guid.NewGuid());
 
-        Assert.Equal("pdf", System.IO.File.ReadAllText(repo.GetImportedFileSystemObjectPath(file)));
+        Assert.Equal("pdf", File.ReadAllText(repo.GetImportedFileSystemObjectPath(file)));
         Assert.Equal(repo.GetImportedFilePath(file), repo.GetImportedFileOrFolderPath(file));
-        Assert.True(System.IO.File.Exists(Path.Combine(repo.GetImportedFileOrFolderPath(importedFolder), "a.txt")));
+        Assert.True(File.Exists(Path.Combine(repo.GetImportedFileOrFolderPath(importedFolder), "a.txt")));
         repo.DeleteImportedFile(file);
         repo.DeleteImportedFolder(importedFolder);
         Assert.Equal((string.Empty, string.Empty), (repo.GetImportedFileOrFolderPath(file), repo.GetImportedFileOrFolderPath(importedFolder)));
@@ -66,13 +62,13 @@ public class CopyTests
         repo.ReplaceImportedVariables(actionItem, target.Id);
         var copy = (ImportedFile)actionItem.Variables[0].Value;
         Assert.Equal(target.Id, copy.PackageId);
-        Assert.Equal("setup", System.IO.File.ReadAllText(repo.GetImportedFilePath(copy)));
+        Assert.Equal("setup", File.ReadAllText(repo.GetImportedFilePath(copy)));
 
         var original = repo.GetPackage(package.Id);
         original.AllActionSets[0].ActionItems.Clear();
         repo.UpdatePackage(original);
-        Assert.False(System.IO.File.Exists(repo.GetImportedFilePath(originalFile)));
-        Assert.True(System.IO.File.Exists(repo.GetImportedFilePath(copy)));
+        Assert.False(File.Exists(repo.GetImportedFilePath(originalFile)));
+        Assert.True(File.Exists(repo.GetImportedFilePath(copy)));
     }
 
     [Fact]
@@ -98,7 +94,7 @@ public class CopyTests
         foreach (var copy in new[] { read.GetPackage(duplicate.Id), read.GetPackage(copyId) })
         {
             Assert.Equal(copy.Id, FileOf(copy).PackageId);
-            Assert.Equal("setup", System.IO.File.ReadAllText(read.GetImportedFilePath(FileOf(copy))));
+            Assert.Equal("setup", File.ReadAllText(read.GetImportedFilePath(FileOf(copy))));
             Assert.Single(copy.GlobalVariables);
         }
 
@@ -147,7 +143,7 @@ public class CopyTests
 
         var read = share.Reread(targetId);
         var clone = read.GetPackage(package.Id);
-        Assert.Equal("setup", System.IO.File.ReadAllText(read.GetImportedFilePath(FileOf(clone))));
+        Assert.Equal("setup", File.ReadAllText(read.GetImportedFilePath(FileOf(clone))));
         Assert.Equal((1, 1), (clone.GlobalVariables.Count, clone.PrivateVariables.Count));
     }
 }

@@ -1,9 +1,7 @@
-using BraviDor.Data;
 using BraviDor.Data.Dashboard;
 using BraviDor.Data.Domain.Models.Media;
 using BraviDor.Data.Maintenance;
 using BraviDor.Data.Managers.Models;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 
@@ -12,7 +10,7 @@ public class DashboardMediaTests
     private static AmMediaRevision Revision(string path) => new() { RevisionContents = { Path = path } };
 
     [Fact]
-    public void DashboardReadsStatusAndMetrics()
+    public void DashboardReadsStatusAndMetricsAndNothingForAComputerWithNoStatusFile()
     {
         using var share = new TestShare();
         var id = share.AddEnvironment();
@@ -28,14 +26,6 @@ public class DashboardMediaTests
         Assert.Equal("cpu", repo.ReadComputerStatusParameter(cpu).Key);
         Assert.Null(repo.ReadComputerStatusParameter(cpu + ".gone").Key);
         Assert.Equal(2, repo.GetComputerStatusXmlFilePaths(id).Count);
-    }
-
-    [Fact]
-    public void AComputerWithNoStatusFileHasNoStatus()
-    {
-        using var share = new TestShare();
-        var repo = share.Open(share.AddEnvironment());
-
         Assert.Null(repo.ReadComputerStatus(Guid.NewGuid()));
     }
 

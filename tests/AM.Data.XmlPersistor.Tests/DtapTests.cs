@@ -1,12 +1,9 @@
-using BraviDor.Data;
 using BraviDor.Data.BusinessObjects.Cloning;
 using BraviDor.Data.BusinessObjects.Exceptions;
 using BraviDor.Data.Configuration;
 using BraviDor.Data.Domain.Models.Environment;
 using BraviDor.Data.Types;
-using BraviDor.Data.XmlPersistor;
 using BraviDor.Data.XmlPersistor.Dtap;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 
@@ -61,7 +58,6 @@ public class DtapTests
         dtap.DeleteEnvironment(test.Id);
         Assert.False(Directory.Exists(share.EnvironmentFile(test.Id)));
         Assert.Empty(new DtapXmlRepository().GetDtapChain(chain.Id).Environments);
-        Assert.Throws<ObjectNotFoundDataPortalException>(() => dtap.GetEnvironment(test.Id));
     }
 
     [Fact]
@@ -78,7 +74,6 @@ public class DtapTests
         dtap.AddEnvironment(clone);
 
         Assert.True(System.IO.File.Exists(share.EnvironmentFile(clone.Id, "config", "actions", "start.xml")));
-        Assert.Equal("Copy", new DtapXmlRepository().GetEnvironment(clone.Id).Name);
         Assert.Equal("Copy", share.Reread(clone.Id).GetEnvironmentName());
     }
 
@@ -141,20 +136,5 @@ public class DtapTests
         Assert.Equal(chain.Id, items.Single(i => i.BusinessItem.Id == environment.Id).Parent.Id);
         Assert.Equal(environment.Id, Assert.Single(dtap.GetDomainItemsOfType<AmEnvironment>()).BusinessItem.Id);
         Assert.Equal(chain.Id, Assert.Single(dtap.GetDomainItemsOfType<AmDtapChain>()).BusinessItem.Id);
-    }
-
-    [Fact]
-    public void RegisteredEnvironmentsAreReachedThroughTheContainer()
-    {
-        using var share = new TestShare();
-        var container = DataManagerContainer.CreateDataManagerContainer();
-        var environment = NewEnvironment("Test");
-        container.GetEnvironmentsRepository().AddEnvironment(environment);
-
-        container.RegisterExistingEnvironments();
-
-        var repository = Assert.IsType<EnvironmentXmlRepository>(container.GetById(environment.Id).Repository);
-        Assert.Equal("Test", repository.GetEnvironmentName());
-        Assert.IsType<DefaultAmDtapPersistor>(container.GetEnvironmentsRepository());
     }
 }

@@ -1,9 +1,7 @@
-using BraviDor.Data;
 using BraviDor.Data.Auditing;
 using BraviDor.Data.FileLocking;
 using BraviDor.Data.Notification;
 using BraviDor.Data.Types;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 
@@ -16,7 +14,7 @@ public class EnvironmentTests
         var id = Guid.NewGuid();
         FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "environment.xml"), new BraviDor.Data.Entities.Environment
         {
-            Id = id, Name = "Acceptance", Prefix = "A", ServiceAccount = new Credentials { UserName = "svc", Password = "pw" }
+            Id = id, Name = "Acceptance", Prefix = "A", ServiceAccount = new Credentials { UserName = "svc" }
         });
         FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "filters.xml"), new List<Filter> { new() { Name = "Windows", Expression = "os" } });
         System.Environment.SetEnvironmentVariable("AMLocalPath", "/local");
@@ -34,13 +32,13 @@ public class EnvironmentTests
 
         var fileId = Guid.NewGuid();
         Assert.Equal(share.EnvironmentFile(id, "config", "files", fileId.ToString(), "setup.exe"),
-            Path.GetFullPath(repo.GetPath(new BraviDor.Data.Types.File { Id = fileId, Path = "/somewhere/setup.exe" }, id)));
-        Assert.Equal(share.EnvironmentFile(id, "config", "files", fileId.ToString()), Path.GetFullPath(repo.GetPath(new Folder { Id = fileId }, id)));
+            repo.GetPath(new BraviDor.Data.Types.File { Id = fileId, Path = "/somewhere/setup.exe" }, id));
+        Assert.Equal(share.EnvironmentFile(id, "config", "files", fileId.ToString()), repo.GetPath(new Folder { Id = fileId }, id));
 
         Assert.Null(repo.ReadExternalActions("start"));
         System.IO.File.WriteAllText(share.EnvironmentFile(id, "config", "actions", "start.xml"), "<actions><action/></actions>");
         Assert.Equal("actions", repo.ReadExternalActions("start").Root.Name.LocalName);
-        Assert.Equal(share.EnvironmentFile(id, "config", "actions", "start", "run.ps1"), Path.GetFullPath(repo.GetExternalActionPath("start", "run.ps1")));
+        Assert.Equal(share.EnvironmentFile(id, "config", "actions", "start", "run.ps1"), repo.GetExternalActionPath("start", "run.ps1"));
     }
 
     [Fact]
@@ -90,7 +88,7 @@ public class EnvironmentTests
     }
 
     [Fact]
-    public void AuditingRecordsCarryTheCurrentUser()
+    public void AuditingRecordsCarryTheCurrentUserAndNotificationsAreKept()
     {
         using var share = new TestShare();
         var repo = share.Reread(share.AddEnvironment());
@@ -104,13 +102,6 @@ public class EnvironmentTests
             (record.ObjectId, record.ObjectName, record.ObjectType, record.ChangeType, record.User));
         repo.DeleteAllAuditingRecords();
         Assert.Empty(repo.ReadAuditingRecords());
-    }
-
-    [Fact]
-    public void NotificationsAreSavedReadMarkedAndDeleted()
-    {
-        using var share = new TestShare();
-        var repo = share.Reread(share.AddEnvironment());
 
         repo.SaveNotificationToXml(new NotificationAction { Id = Guid.NewGuid(), Title = "Update", Message = "Done", Date = DateTime.Now });
         var notification = Assert.Single(repo.ReadNotificationFiles());

@@ -1,9 +1,6 @@
-using BraviDor.Data;
+using File = System.IO.File;
 using BraviDor.Data.Domain.Actions.Import;
-using BraviDor.Data.Domain.Models;
 using BraviDor.Data.Exceptions;
-using BraviDor.Data.Threading;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 
@@ -12,7 +9,7 @@ public class ExportTests
     private static async Task<string> ExportToTemp(BraviDor.Data.XmlPersistor.EnvironmentXmlRepository repo, Guid id)
     {
         var name = $"{Guid.NewGuid()}.zip";
-        await System.IO.File.WriteAllBytesAsync(AmTemp.NewTempFile(name), await repo.ExportAMData(id, false));
+        await File.WriteAllBytesAsync(AmTemp.NewTempFile(name), await repo.ExportAMData(id, false));
         return name;
     }
 
@@ -34,7 +31,7 @@ public class ExportTests
         Assert.Equal(("Office", 1, 1), (read.Name, read.GlobalVariables.Count, read.PrivateVariables.Count));
         Assert.Equal("Copy", read.AllActionSets[0].ActionItems[0].Name);
         var file = (BraviDor.Data.Types.Import.ImportedFile)read.AllActionSets[0].ActionItems[0].Variables[0].Value;
-        Assert.True(System.IO.File.Exists(share.Reread(targetId).GetImportedFilePath(file)));
+        Assert.True(File.Exists(share.Reread(targetId).GetImportedFilePath(file)));
         Assert.True(read.Icon.IsEmpty);
         Assert.Equal(100, progress.Reports.Last().Percentage);
     }
@@ -84,7 +81,7 @@ public class ExportTests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => repo.ExportAMData(package.Id, false, progress, cancellation.Token, "cancelled.zip"));
         Assert.Single(progress.Reports);
-        Assert.False(System.IO.File.Exists(AmTemp.NewTempFile("cancelled.zip")));
+        Assert.False(File.Exists(AmTemp.NewTempFile("cancelled.zip")));
         await Assert.ThrowsAsync<ObjectNotFoundException>(() => repo.ExportAMData(Guid.NewGuid(), false));
     }
 
@@ -94,13 +91,13 @@ public class ExportTests
         using var share = new TestShare();
         var repo = share.Open(share.AddEnvironment());
         var name = $"{Guid.NewGuid()}.txt";
-        System.IO.File.WriteAllText(AmTemp.NewTempFile(name), "data");
+        File.WriteAllText(AmTemp.NewTempFile(name), "data");
         ProgressInfo reported = null;
 
         await repo.MoveFilesTask(name, share.Path, p => reported = p, CancellationToken.None);
 
-        Assert.Equal("data", System.IO.File.ReadAllText(Path.Combine(share.Path, name)));
-        Assert.False(System.IO.File.Exists(AmTemp.NewTempFile(name)));
+        Assert.Equal("data", File.ReadAllText(Path.Combine(share.Path, name)));
+        Assert.False(File.Exists(AmTemp.NewTempFile(name)));
         Assert.Equal(100, reported.Percentage);
     }
 }

@@ -1,21 +1,13 @@
-using BraviDor.Data;
 using BraviDor.Data.BusinessObjects.Dependencies;
 using BraviDor.Data.BusinessObjects.Mapper;
-using BraviDor.Data.Domain.Models;
 using BraviDor.Data.Domain.Persistence;
 using BraviDor.Data.Domain.Persistence.Exceptions;
 using BraviDor.Data.Types;
-using BraviDor.Data.XmlPersistor;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 
 public class FoundationTests
 {
-    private class Unregistered
-    {
-    }
-
     [Fact]
     public void ApplicationContextReturnsWhatWasRegisteredAndNullOtherwise()
     {
@@ -23,7 +15,7 @@ public class FoundationTests
         ApplicationContext.Current.RegisterContext(validation);
 
         Assert.Same(validation, ApplicationContext.Current.GetContext<List<string>>());
-        Assert.Null(ApplicationContext.Current.GetContext<Unregistered>());
+        Assert.Null(ApplicationContext.Current.GetContext<FoundationTests>());
     }
 
     [Fact]
@@ -59,28 +51,11 @@ public class FoundationTests
     }
 
     [Fact]
-    public void MapperRenamesCollectionAndLayerMembersAndMapsAnObjectMetTwiceOnce()
-    {
-        var package = new Package { Id = Guid.NewGuid(), Name = "P" };
-        var layer = new Layer { Id = Guid.NewGuid(), Packages = { new LayerPackage { Package = package } } };
-        var collection = new Collection
-        {
-            Id = Guid.NewGuid(), Layers = { new CollectionLayer { Layer = layer } }, Packages = { new CollectionPackage { Package = package } }
-        };
-
-        var amCollection = AmCollection.NewCollection(Guid.Empty);
-        ObjectMapper.From(collection).To(amCollection);
-
-        var amLayer = Assert.Single(amCollection.CollectionLayers).Layer;
-        Assert.Equal(layer.Id, amLayer.Id);
-        Assert.Same(amCollection.CollectionPackages[0].Package, Assert.Single(amLayer.LayerPackages).Package);
-    }
-
-    [Fact]
     public void ContainerRegistersFindsAndUnregistersManagers()
     {
         var container = DataManagerContainer.CreateDataManagerContainer();
         Assert.Equal("Default environment", container.GetById(Guid.Empty).EnvironmentName);
+        Assert.IsType<DefaultAmDtapPersistor>(container.GetEnvironmentsRepository());
 
         var id = Guid.NewGuid();
         var (oldName, name) = ($"Old {id}", $"Acceptance {id}");

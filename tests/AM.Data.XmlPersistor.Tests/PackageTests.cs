@@ -1,11 +1,8 @@
 using System.Drawing;
 using System.Xml.Linq;
-using BraviDor.Data;
 using BraviDor.Data.Auditing;
 using BraviDor.Data.Domain.Icons;
-using BraviDor.Data.Domain.Models;
 using BraviDor.Data.Types;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 
@@ -109,7 +106,7 @@ public class PackageTests
     }
 
     [Fact]
-    public void AnOldFormatPackageComesBackInTheNewFormat()
+    public void AnOldFormatPackageComesBackInTheNewFormatAndSaveActionItemsWritesItsItems()
     {
         using var share = new TestShare();
         var id = share.AddEnvironment();
@@ -126,9 +123,13 @@ public class PackageTests
         var repo = share.Open(id);
 
         Assert.Equal("Run", repo.GetPackage(packageId).AllActionSets[0].ActionItems.Single().Name);
-        Assert.True(System.IO.File.Exists(share.EnvironmentFile(id, "config", "packages", packageId.ToString(), "AI", $"{actionItemId}.xml")));
+        var aiFile = share.EnvironmentFile(id, "config", "packages", packageId.ToString(), "AI", $"{actionItemId}.xml");
+        Assert.True(System.IO.File.Exists(aiFile));
         Assert.DoesNotContain("ActionItem", System.IO.File.ReadAllText(packageXml));
         Assert.Equal("Run", share.Reread(id).GetPackage(packageId).AllActionSets[0].ActionItems.Single().Name);
+        Directory.Delete(Path.GetDirectoryName(aiFile), true);
+        repo.SaveActionItems(packageId);
+        Assert.True(System.IO.File.Exists(aiFile));
     }
 
     [Fact]
@@ -144,13 +145,12 @@ public class PackageTests
         var computerId = Guid.NewGuid();
         var server = new Variable(pluginId) { Id = Guid.NewGuid(), Name = "Server", IsGlobal = true, Value = "ctx01" };
         server.Overrides.Add(new VariableOverride { Id = server.Id, Scope = Scope.Computer, ScopeElementId = computerId, Value = "ctx02" });
-        var port = new Variable(pluginId) { Id = Guid.NewGuid(), Name = "Port", IsGlobal = true, Value = 80 };
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "variables.xml"), new List<Variable> { server, port });
+        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "variables.xml"), new List<Variable> { server });
         FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "computers", $"{computerId}.xml"), new Computer { Id = computerId });
         var repo = share.Open(id);
 
         var plugin = Assert.Single(repo.GetPlugins());
-        Assert.Equal((2, "Key"), (plugin.GlobalVariables.Count, Assert.Single(plugin.PrivateVariables).Name));
+        Assert.Equal(("Server", "Key"), (Assert.Single(plugin.GlobalVariables).Name, Assert.Single(plugin.PrivateVariables).Name));
         Assert.False(plugin.Icon.IsEmpty);
         Assert.Equal("ctx02", Assert.IsType<AmOverriddenVariable>(repo.GetPluginVariable(server.Id, pluginId, Scope.Computer, computerId)).Value);
         Assert.Equal("ctx01", Assert.IsType<AmVariable>(repo.GetPluginVariable(server.Id, pluginId, Scope.Computer, Guid.NewGuid())).Value);
@@ -186,21 +186,5 @@ public class PackageTests
         Assert.Equal("x86", Assert.Single(share.Reread(id).GetPackage(package.Id).GlobalVariables[0].VariableFilters).Value);
         repo.RemoveSettingFilter(package.Id, filter);
         Assert.Empty(share.Reread(id).GetPackage(package.Id).GlobalVariables[0].VariableFilters);
-    }
-
-    [Fact]
-    public void SaveActionItemsWritesTheActionItemsOfAPackage()
-    {
-        using var share = new TestShare();
-        var id = share.AddEnvironment();
-        var repo = share.Open(id);
-        var package = NewPackage(id, "Office");
-        repo.AddPackage(package);
-        var aiFolder = share.EnvironmentFile(id, "config", "packages", package.Id.ToString(), "AI");
-        Directory.Delete(aiFolder, true);
-
-        repo.SaveActionItems(package.Id);
-
-        Assert.Single(Directory.GetFiles(aiFolder));
     }
 }

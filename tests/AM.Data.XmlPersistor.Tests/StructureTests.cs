@@ -1,12 +1,8 @@
 using System.Drawing;
-using BraviDor.Data;
 using BraviDor.Data.Auditing;
-using BraviDor.Data.Domain.Models;
 using BraviDor.Data.Domain.Models.Media;
 using BraviDor.Data.FileLocking;
 using BraviDor.Data.Managers.Models;
-using BraviDor.Data.XmlPersistor;
-using Xunit;
 
 namespace AM.Data.XmlPersistor.Tests;
 

@@ -1,8 +1,3 @@
-using BraviDor.Data;
-using BraviDor.Data.Domain.Models;
-using BraviDor.Data.Threading;
-using BraviDor.Data.XmlPersistor;
-
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AM.Data.XmlPersistor.Tests;
