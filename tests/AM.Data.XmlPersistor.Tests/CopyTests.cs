@@ -22,7 +22,7 @@ public class CopyTests
         return repo.GetPackage(package.Id);
     }
 
-    private static ImportedFile FileOf(AmPackage package) => (ImportedFile)package.AllActionSets[0].ActionItems[0].Variables[0].Value;
+    internal static ImportedFile FileOf(AmPackage package) => (ImportedFile)package.AllActionSets[0].ActionItems[0].Variables[0].Value;
 
     [Fact]
     public void FilesAndFoldersAreImportedAndDeleted()
@@ -32,7 +32,7 @@ public class CopyTests
         var repo = share.Open(id);
         var packageId = Guid.NewGuid();
         File.WriteAllText(AmTemp.NewTempFile("readme.pdf"), "pdf");
-        var folder = Directory.CreateTempSubdirectory("am-folder-");
+        var folder = Directory.CreateDirectory(Path.Combine(share.Path, "docs"));
         File.WriteAllText(Path.Combine(folder.FullName, "a.txt"), "a");
 
         Assert.Throws<ArgumentException>(() => repo.ImportFile("readme.pdf", "*.txt", packageId, Guid.NewGuid()));
@@ -54,14 +54,12 @@ public class CopyTests
         var id = share.AddEnvironment();
         var repo = share.Open(id);
         var package = AddPackageWithFile(repo, id);
-        var target = PackageTests.NewPackage(id, "Visio");
-        repo.AddPackage(target);
-
+        var targetId = Guid.NewGuid();
         var originalFile = FileOf(package);
         var actionItem = package.AllActionSets[0].ActionItems[0];
-        repo.ReplaceImportedVariables(actionItem, target.Id);
+        repo.ReplaceImportedVariables(actionItem, targetId);
         var copy = (ImportedFile)actionItem.Variables[0].Value;
-        Assert.Equal(target.Id, copy.PackageId);
+        Assert.Equal(targetId, copy.PackageId);
         Assert.Equal("setup", File.ReadAllText(repo.GetImportedFilePath(copy)));
 
         var original = repo.GetPackage(package.Id);
@@ -79,7 +77,7 @@ public class CopyTests
         var repo = share.Open(id);
         var package = AddPackageWithFile(repo, id);
         var layer = TestShare.AddLayer(repo, id, "Base", package);
-        var collection = TestShare.AddCollection(repo, id, "Sales", layer);
+        var collection = TestShare.AddCollection(repo, id, "Sales", default, layer);
 
         var duplicate = repo.DuplicatePackage(package);
         var copyId = Guid.NewGuid();
@@ -127,7 +125,7 @@ public class CopyTests
         failing.PrivateVariables[0].Value = new Uri("file:///not/serializable");
         Assert.ThrowsAny<InvalidOperationException>(() => repo.AddPackage(failing));
         Assert.Null(share.Reread(id).GetPackage(failing.Id));
-        Assert.False(Directory.Exists(share.EnvironmentFile(id, "config", "packages", failing.Id.ToString())));
+        Assert.False(Directory.Exists(share.ConfigFile(id, "packages", failing.Id.ToString())));
     }
 
     [Fact]

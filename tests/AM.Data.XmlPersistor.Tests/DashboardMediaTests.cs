@@ -23,6 +23,7 @@ public class DashboardMediaTests
 
         Assert.Equal("12", Assert.Single(repo.ReadComputerStatus(computerId).Metrics).Value);
         Assert.Equal("Ready", repo.ReadComputerStatusOptimized(computerId).Status);
+        Assert.Single(repo.ReadComputerMetrics(computerId));
         Assert.Equal("cpu", repo.ReadComputerStatusParameter(cpu).Key);
         Assert.Null(repo.ReadComputerStatusParameter(cpu + ".gone").Key);
         Assert.Equal(2, repo.GetComputerStatusXmlFilePaths(id).Count);
@@ -35,7 +36,7 @@ public class DashboardMediaTests
         using var share = new TestShare();
         var id = share.AddEnvironment();
         var (collectionId, computerId) = (Guid.NewGuid(), Guid.NewGuid());
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "computers", $"{computerId}.xml"), new Computer { Id = computerId, CollectionId = collectionId });
+        FileUtilities.WriteXml(share.ConfigFile(id, "computers", $"{computerId}.xml"), new Computer { Id = computerId, CollectionId = collectionId });
         var folder = share.EnvironmentFile(id, "maintenance", collectionId.ToString());
         FileUtilities.WriteXml(Path.Combine(folder, "collection.xml"), new MaintenanceStatus { Status = "Running" });
         FileUtilities.WriteXml(Path.Combine(folder, $"{computerId}.xml"), new MaintenanceStatus { Status = "Done" });
@@ -68,6 +69,7 @@ public class DashboardMediaTests
         repo.UpdateMedia(stored);
         Assert.Equal(new[] { 1, 2 }, repo.ReadAllMedia().Single().Revisions.Select(r => r.RevisionNo));
         Assert.Equal("MS", repo.GetMedia(media.Id).Vendor);
+        Assert.True(File.Exists(repo.GetImportedMediaXmlPath(media.Id)));
         Assert.Empty(repo.ReadMediaInfo(repo.GetMediaFolder(media, ""), false).Revisions);
         Assert.True(File.Exists(Path.Combine(repo.GetRevisionFolder(media.Id, 1), "setup.msi")));
         Assert.True(File.Exists(Path.Combine(repo.GetPackageMediaRevisionPath(new MediaRevision { MediaId = media.Id, RevisionNo = 2 }), "sub", "a.txt")));

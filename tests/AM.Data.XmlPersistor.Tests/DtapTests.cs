@@ -12,9 +12,7 @@ public class DtapTests
     private static AmEnvironment NewEnvironment(string name, AmDtapChain chain = null, Guid? id = null)
     {
         var environment = AmEnvironment.NewAmEnvironment();
-        environment.Id = id ?? Guid.NewGuid();
-        environment.Name = name;
-        environment.Prefix = name[..1];
+        (environment.Id, environment.Name, environment.Prefix) = (id ?? Guid.NewGuid(), name, name[..1]);
         environment.SetParent(chain);
         return environment;
     }
@@ -22,8 +20,7 @@ public class DtapTests
     private static AmDtapChain AddChain(DtapXmlRepository dtap)
     {
         var chain = AmDtapChain.NewAmDtapChain();
-        chain.Id = Guid.NewGuid();
-        chain.Name = "Office";
+        (chain.Id, chain.Name) = (Guid.NewGuid(), "Office");
         dtap.AddDtapChain(chain);
         return chain;
     }
@@ -38,7 +35,7 @@ public class DtapTests
         dtap.AddEnvironment(test);
         dtap.AddEnvironment(NewEnvironment("Template", id: new Guid("5e0b8a4c-2f44-4c1e-9a7d-7a1f3c2b6d01")));
 
-        Assert.True(Directory.Exists(share.EnvironmentFile(test.Id, "config", "packages")));
+        Assert.True(Directory.Exists(share.ConfigFile(test.Id, "packages")));
         Assert.Equal("Office", dtap.GetEnvironment(test.Id).Parent.Name);
         Assert.Equal(2, dtap.GetAllEnvironments().Count);
         Assert.Equal("Test", Assert.Single(new DtapXmlRepository().GetAllEnvironments(false)).Name);
@@ -48,9 +45,10 @@ public class DtapTests
         dtap.EditEnvironment(test);
         Assert.Equal("Testing", new DtapXmlRepository().GetDtapChain(chain.Id).Environments.Single().Name);
 
-        var header = FileUtilities.ReadXml<BraviDor.Data.Entities.Environment>(share.EnvironmentFile(test.Id, "config", "environment.xml"));
+        var headerPath = share.ConfigFile(test.Id, "environment.xml");
+        var header = FileUtilities.ReadXml<BraviDor.Data.Entities.Environment>(headerPath);
         header.Description = "changed on disk";
-        FileUtilities.WriteXml(share.EnvironmentFile(test.Id, "config", "environment.xml"), header);
+        FileUtilities.WriteXml(headerPath, header);
         dtap.RefreshEnvironment(test.Id);
         Assert.Equal("changed on disk", dtap.GetEnvironment(test.Id).Description);
         Assert.Equal("changed on disk", new DtapXmlRepository().GetDtapChain(chain.Id).Environments.Single().Description);
@@ -67,13 +65,13 @@ public class DtapTests
         var dtap = new DtapXmlRepository();
         var original = NewEnvironment("Test");
         dtap.AddEnvironment(original);
-        System.IO.File.WriteAllText(share.EnvironmentFile(original.Id, "config", "actions", "start.xml"), "<actions/>");
+        System.IO.File.WriteAllText(share.ConfigFile(original.Id, "actions", "start.xml"), "<actions/>");
 
         var clone = NewEnvironment("Copy");
         clone.CloneDetails = new CloneDetails { IsClone = true, OriginalObject = new AMObject(original.Id, original.Name) };
         dtap.AddEnvironment(clone);
 
-        Assert.True(System.IO.File.Exists(share.EnvironmentFile(clone.Id, "config", "actions", "start.xml")));
+        Assert.True(System.IO.File.Exists(share.ConfigFile(clone.Id, "actions", "start.xml")));
         Assert.Equal("Copy", share.Reread(clone.Id).GetEnvironmentName());
     }
 

@@ -12,11 +12,11 @@ public class EnvironmentTests
     {
         using var share = new TestShare();
         var id = Guid.NewGuid();
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "environment.xml"), new BraviDor.Data.Entities.Environment
+        FileUtilities.WriteXml(share.ConfigFile(id, "environment.xml"), new BraviDor.Data.Entities.Environment
         {
             Id = id, Name = "Acceptance", Prefix = "A", ServiceAccount = new Credentials { UserName = "svc" }
         });
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "filters.xml"), new List<Filter> { new() { Name = "Windows", Expression = "os" } });
+        FileUtilities.WriteXml(share.ConfigFile(id, "filters.xml"), new List<Filter> { new() { Name = "Windows", Expression = "os" } });
         System.Environment.SetEnvironmentVariable("AMLocalPath", "/local");
         System.Environment.SetEnvironmentVariable("AMEnvironment", id.ToString());
 
@@ -28,17 +28,17 @@ public class EnvironmentTests
         Assert.Equal(share.EnvironmentFile(id), repo.GetEnvironmentPath());
         Assert.Equal((share.Path, share.Path, "/local", id.ToString()),
             (repo.GetCentralPath(), repo.GetCentralPathFromRegistry(), repo.GetLocalPathFromRegistry(), repo.GetDefaultEnvironmentId()));
-        Assert.True(Directory.Exists(share.EnvironmentFile(id, "config", "packages")));
+        Assert.True(Directory.Exists(share.ConfigFile(id, "packages")));
 
         var fileId = Guid.NewGuid();
-        Assert.Equal(share.EnvironmentFile(id, "config", "files", fileId.ToString(), "setup.exe"),
+        Assert.Equal(share.ConfigFile(id, "files", fileId.ToString(), "setup.exe"),
             repo.GetPath(new BraviDor.Data.Types.File { Id = fileId, Path = "/somewhere/setup.exe" }, id));
-        Assert.Equal(share.EnvironmentFile(id, "config", "files", fileId.ToString()), repo.GetPath(new Folder { Id = fileId }, id));
+        Assert.Equal(share.ConfigFile(id, "files", fileId.ToString()), repo.GetPath(new Folder { Id = fileId }, id));
 
         Assert.Null(repo.ReadExternalActions("start"));
-        System.IO.File.WriteAllText(share.EnvironmentFile(id, "config", "actions", "start.xml"), "<actions><action/></actions>");
+        System.IO.File.WriteAllText(share.ConfigFile(id, "actions", "start.xml"), "<actions><action/></actions>");
         Assert.Equal("actions", repo.ReadExternalActions("start").Root.Name.LocalName);
-        Assert.Equal(share.EnvironmentFile(id, "config", "actions", "start", "run.ps1"), repo.GetExternalActionPath("start", "run.ps1"));
+        Assert.Equal(share.ConfigFile(id, "actions", "start", "run.ps1"), repo.GetExternalActionPath("start", "run.ps1"));
     }
 
     [Fact]
@@ -46,8 +46,8 @@ public class EnvironmentTests
     {
         using var share = new TestShare();
         var id = share.AddEnvironment();
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "computers", "good.xml"), new Computer { Id = Guid.NewGuid(), Name = "PC1" });
-        System.IO.File.WriteAllText(share.EnvironmentFile(id, "config", "computers", "bad.xml"), "<Computer><Id>");
+        FileUtilities.WriteXml(share.ConfigFile(id, "computers", "good.xml"), new Computer { Id = Guid.NewGuid(), Name = "PC1" });
+        System.IO.File.WriteAllText(share.ConfigFile(id, "computers", "bad.xml"), "<Computer><Id>");
 
         var repo = share.Reread(id);
 
@@ -133,15 +133,15 @@ public class EnvironmentTests
         using var share = new TestShare();
         var id = share.AddEnvironment();
         var computer = new Computer { Id = Guid.NewGuid(), Name = "PC1" };
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "computers", $"{computer.Id}.xml"), computer);
+        FileUtilities.WriteXml(share.ConfigFile(id, "computers", $"{computer.Id}.xml"), computer);
         var variable = new Variable(Guid.NewGuid()) { Id = Guid.NewGuid(), Name = "Path", Value = "C:/", IsGlobal = true };
         variable.Overrides.Add(new VariableOverride { Id = variable.Id, Scope = Scope.Computer, ScopeElementId = computer.Id, Value = "D:/" });
         variable.Overrides.Add(new VariableOverride { Id = variable.Id, Scope = Scope.Computer, ScopeElementId = Guid.NewGuid(), Value = "E:/" });
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "variables.xml"), new List<Variable> { variable });
+        FileUtilities.WriteXml(share.ConfigFile(id, "variables.xml"), new List<Variable> { variable });
 
         share.Reread(id);
 
-        var saved = FileUtilities.ReadXml<List<Variable>>(share.EnvironmentFile(id, "config", "variables.xml"));
+        var saved = FileUtilities.ReadXml<List<Variable>>(share.ConfigFile(id, "variables.xml"));
         Assert.Equal("D:/", Assert.Single(Assert.Single(saved).Overrides).Value);
     }
 }

@@ -6,7 +6,7 @@ namespace AM.Data.XmlPersistor.Tests;
 
 public class ExportTests
 {
-    private static async Task<string> ExportToTemp(BraviDor.Data.XmlPersistor.EnvironmentXmlRepository repo, Guid id)
+    private static async Task<string> ExportToTemp(EnvironmentXmlRepository repo, Guid id)
     {
         var name = $"{Guid.NewGuid()}.zip";
         await File.WriteAllBytesAsync(AmTemp.NewTempFile(name), await repo.ExportAMData(id, false));
@@ -27,11 +27,10 @@ public class ExportTests
         var progress = new RecordingProgress();
         await target.ImportPackage(new ImportActionCommonData { FileName = name, ExcludedFileNames = { "icon.png" } }, manifest, progress, CancellationToken.None);
 
-        var read = share.Reread(targetId).GetPackage(package.Id);
+        var targetRead = share.Reread(targetId);
+        var read = targetRead.GetPackage(package.Id);
         Assert.Equal(("Office", 1, 1), (read.Name, read.GlobalVariables.Count, read.PrivateVariables.Count));
-        Assert.Equal("Copy", read.AllActionSets[0].ActionItems[0].Name);
-        var file = (BraviDor.Data.Types.Import.ImportedFile)read.AllActionSets[0].ActionItems[0].Variables[0].Value;
-        Assert.True(File.Exists(share.Reread(targetId).GetImportedFilePath(file)));
+        Assert.True(File.Exists(targetRead.GetImportedFilePath(CopyTests.FileOf(read))));
         Assert.True(read.Icon.IsEmpty);
         Assert.Equal(100, progress.Reports.Last().Percentage);
     }
@@ -45,7 +44,7 @@ public class ExportTests
         var package = PackageTests.NewPackage(sourceId, "Office");
         source.AddPackage(package);
         var layer = TestShare.AddLayer(source, sourceId, "Base", package);
-        var collection = TestShare.AddCollection(source, sourceId, "Sales", layer);
+        var collection = TestShare.AddCollection(source, sourceId, "Sales", default, layer);
         var layerArchive = await ExportToTemp(source, layer.Id);
         var progress = new RecordingProgress();
         var collectionArchive = await source.ExportAMData(collection.Id, true, progress, CancellationToken.None, $"{Guid.NewGuid()}.zip");

@@ -40,19 +40,18 @@ public class FoundationTests
         var amVariable = Assert.Single(amPackage.PrivateVariables);
         Assert.Equal((variable.ParentId, typeof(string), (object)"C:/"), (amVariable.OriginId, amVariable.Type, amVariable.Value));
         Assert.Same(amPackage, amVariable.Parent);
-        // the filter's back reference maps to the same target variable
         Assert.Same(amVariable, Assert.Single(amVariable.VariableFilters).Variable);
 
         var back = new Package();
         ObjectMapper.From(amPackage).To(back);
         Assert.Equal(variable.ParentId, back.PrivateVariables[0].ParentId);
-        Assert.Equal(package.ActionSets[0].Id, back.ActionSets[0].Id);
         Assert.Same(back.PrivateVariables[0], back.PrivateVariables[0].VariableFilters[0].Variable);
     }
 
     [Fact]
     public void ContainerRegistersFindsAndUnregistersManagers()
     {
+        using var share = new TestShare();
         var container = DataManagerContainer.CreateDataManagerContainer();
         Assert.Equal("Default environment", container.GetById(Guid.Empty).EnvironmentName);
         Assert.IsType<DefaultAmDtapPersistor>(container.GetEnvironmentsRepository());

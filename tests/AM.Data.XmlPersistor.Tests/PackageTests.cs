@@ -45,12 +45,13 @@ public class PackageTests
         Assert.Equal("Office (1)", repo.GetAvailablePackageName("Office"));
         Assert.Equal((1, 1), (repo.GetPackageCount(), repo.GetAllPackagesLightweight().Count()));
         Assert.Equal("Office", Assert.Single(repo.GetAllPackages()).Name);
+        Assert.Equal("InstallPath", repo.GetCollectionVariable(package.GlobalVariables[0].Id, package.Id).Name);
         Assert.Contains(repo.ReadAuditingRecords(), r => r.ObjectId == package.Id && r.ChangeType == ChangeType.Added);
 
         repo.DeletePackage(package.Id);
 
         Assert.Null(share.Reread(id).GetPackage(package.Id));
-        Assert.False(Directory.Exists(share.EnvironmentFile(id, "config", "packages", package.Id.ToString())));
+        Assert.False(Directory.Exists(share.ConfigFile(id, "packages", package.Id.ToString())));
         Assert.Empty(share.Reread(id).GetEnvironment().Variables);
     }
 
@@ -98,7 +99,7 @@ public class PackageTests
         var read = share.Reread(id).GetPackage(package.Id);
         Assert.Empty(read.PrivateVariables);
         Assert.Empty(read.AllActionSets[0].ActionItems);
-        Assert.Empty(Directory.GetFiles(share.EnvironmentFile(id, "config", "packages", package.Id.ToString(), "AI")));
+        Assert.Empty(Directory.GetFiles(share.ConfigFile(id, "packages", package.Id.ToString(), "AI")));
         var installPath = read.GlobalVariables.Single(v => v.Name == "InstallPath");
         Assert.Equal(("D:/", "(os)"), (installPath.Value, Assert.Single(installPath.VariableFilters).FilterExpression));
         Assert.Contains(read.GlobalVariables, v => v.Name == "Language");
@@ -113,7 +114,7 @@ public class PackageTests
         var packageId = Guid.NewGuid();
         var actionSetId = Guid.NewGuid();
         var actionItemId = Guid.NewGuid();
-        var packageXml = share.EnvironmentFile(id, "config", "packages", packageId.ToString(), "package.xml");
+        var packageXml = share.ConfigFile(id, "packages", packageId.ToString(), "package.xml");
         FileUtilities.WriteXml(packageXml, new Package { Id = packageId, Name = "Old", ActionSets = { new ActionSet { Id = actionSetId } } });
         var document = XDocument.Load(packageXml);
         document.Descendants("ActionSet").Single().Add(new XElement("ActionItems",
@@ -123,7 +124,7 @@ public class PackageTests
         var repo = share.Open(id);
 
         Assert.Equal("Run", repo.GetPackage(packageId).AllActionSets[0].ActionItems.Single().Name);
-        var aiFile = share.EnvironmentFile(id, "config", "packages", packageId.ToString(), "AI", $"{actionItemId}.xml");
+        var aiFile = share.ConfigFile(id, "packages", packageId.ToString(), "AI", $"{actionItemId}.xml");
         Assert.True(System.IO.File.Exists(aiFile));
         Assert.DoesNotContain("ActionItem", System.IO.File.ReadAllText(packageXml));
         Assert.Equal("Run", share.Reread(id).GetPackage(packageId).AllActionSets[0].ActionItems.Single().Name);
@@ -138,15 +139,15 @@ public class PackageTests
         using var share = new TestShare();
         var id = share.AddEnvironment();
         var pluginId = Guid.NewGuid();
-        var pluginFolder = share.EnvironmentFile(id, "config", "plugins", pluginId.ToString());
+        var pluginFolder = share.ConfigFile(id, "plugins", pluginId.ToString());
         FileUtilities.WriteXml(Path.Combine(pluginFolder, "plugin.xml"), new Plugin { Id = pluginId, Name = "Citrix" });
         new Bitmap(4, 4).Save(Path.Combine(pluginFolder, "icon.png"));
         FileUtilities.WriteXml(Path.Combine(pluginFolder, "variables.xml"), new List<Variable> { new(pluginId) { Id = Guid.NewGuid(), Name = "Key" } });
         var computerId = Guid.NewGuid();
         var server = new Variable(pluginId) { Id = Guid.NewGuid(), Name = "Server", IsGlobal = true, Value = "ctx01" };
         server.Overrides.Add(new VariableOverride { Id = server.Id, Scope = Scope.Computer, ScopeElementId = computerId, Value = "ctx02" });
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "variables.xml"), new List<Variable> { server });
-        FileUtilities.WriteXml(share.EnvironmentFile(id, "config", "computers", $"{computerId}.xml"), new Computer { Id = computerId });
+        FileUtilities.WriteXml(share.ConfigFile(id, "variables.xml"), new List<Variable> { server });
+        FileUtilities.WriteXml(share.ConfigFile(id, "computers", $"{computerId}.xml"), new Computer { Id = computerId });
         var repo = share.Open(id);
 
         var plugin = Assert.Single(repo.GetPlugins());

@@ -29,23 +29,10 @@ public sealed class StructureTests : IDisposable
         return id;
     }
 
-    private AmLayer AddLayer(string name, Guid packageId)
-    {
-        var layer = AmLayer.NewLayer(_env);
-        (layer.Id, layer.Name) = (Guid.NewGuid(), name);
-        layer.LayerPackages.Add(new() { Package = _repo.GetPackage(packageId) });
-        _repo.AddLayer(layer);
-        return layer;
-    }
+    private AmLayer AddLayer(string name, Guid packageId) => TestShare.AddLayer(_repo, _env, name, _repo.GetPackage(packageId));
 
-    private AmCollection AddCollection(string name, Guid parentId = default, params AmLayer[] layers)
-    {
-        var collection = AmCollection.NewCollection(_env);
-        (collection.Id, collection.Name, collection.ParentId) = (Guid.NewGuid(), name, parentId);
-        collection.CollectionLayers.AddRange(layers.Select(l => new AmCollectionLayer { Layer = l }));
-        _repo.AddCollection(collection);
-        return collection;
-    }
+    private AmCollection AddCollection(string name, Guid parentId = default, params AmLayer[] layers) =>
+        TestShare.AddCollection(_repo, _env, name, parentId, layers);
 
     [Fact]
     public void Layers()
@@ -61,6 +48,7 @@ public sealed class StructureTests : IDisposable
 
         var read = Reread().GetLayer(layer.Id);
         Assert.Equal(("Core", 1, "T", "Office"), (read.Name, read.Version.VersionNumber, read.Version.Prefix, read.LayerPackages[0].Package.Name));
+        Assert.Equal(("Core", 1), (repo.GetLayerLightweight(layer.Id).Name, repo.GetAllLayersLightweight().Count()));
         repo.DeleteLayer(layer.Id);
         Assert.Equal((0, 0), (Reread().GetLayerCount(), Reread().GetCollection(collection.Id).CollectionLayers.Count));
         var audit = repo.ReadAuditingRecords().Where(r => r.ObjectType == "Layer").Select(r => r.ChangeType);
@@ -85,6 +73,10 @@ public sealed class StructureTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => repo.UpdateCollection(parent));
         Assert.Null(repo.GetCollectionLightweight(parent.Id).Parent);
         Assert.Throws<InvalidOperationException>(() => AddCollection("Desktops"));
+        repo.InsertCollection(repo.GetCollection(parent.Id));
+        Assert.Equal(("Desktops", 2), (repo.GetCollectionName(child.Id), repo.GetCollectionCount()));
+        repo.DeleteCollection(child.Id);
+        Assert.Null(Reread().GetCollection(child.Id));
     }
 
     [Fact]
@@ -98,10 +90,14 @@ public sealed class StructureTests : IDisposable
         repo.InsertPackageCategory(child);
         child.Name = "Tools";
         repo.UpdatePackageCategory(child);
+        repo.SaveConfigurationCategory(child.Id);
+        Assert.Equal(("Apps", 2), (repo.GetPackageCategoryLightweight(child.Id).Parent.Name, repo.GetAllPackageCategoriesLightweight().Count()));
 
         Assert.Equal(new[] { "Tools", "Apps" }, Reread().GetPackageCategoriesWithParents(child.Id).Select(c => c.Name));
         repo.DeleteConfigurationCategory(child.Id);
         Assert.Equal("Apps", Assert.Single(Reread().GetAllPackageCategories()).Name);
+        repo.DeletePackageCategory(root.Id);
+        Assert.Empty(Reread().GetAllPackageCategories());
     }
 
     [Fact]
@@ -112,10 +108,11 @@ public sealed class StructureTests : IDisposable
         (computer.Id, computer.Name, utl.Id, utl.Name) = (Guid.NewGuid(), "PC1", Guid.NewGuid(), "Users");
         repo.AddComputer(computer);
         repo.AddUserTargetedLayer(utl);
-        computer.Name = "PC2";
+        (computer.Name, utl.Name) = ("PC2", "Staff");
         repo.UpdateComputer(computer);
+        repo.UpdateUserTargetedLayer(utl);
 
-        Assert.Equal(("PC2", "Users"), (Reread().GetAllComputers()[0].Name, Reread().GetUserTargetedLayer(utl.Id).Name));
+        Assert.Equal(("PC2", "Staff"), (Reread().GetAllComputers()[0].Name, Reread().GetUserTargetedLayer(utl.Id).Name));
         repo.DeleteComputer(computer.Id);
         repo.DeleteUserTargetedLayer(utl.Id);
         Assert.Equal((null, null), (Reread().GetComputer(computer.Id), Reread().GetUserTargetedLayer(utl.Id)));
@@ -127,7 +124,7 @@ public sealed class StructureTests : IDisposable
         var (mapId, pluginId, templateId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         Write(new EventMap { Id = mapId, Events = { new() { Value = { Plugins = { pluginId } } } } }, "config", "eventmaps", $"{mapId}.xml");
         using var icon = new Bitmap(2, 2);
-        icon.Save(_share.EnvironmentFile(_env, "config", "eventmaps", $"{mapId}.png"));
+        icon.Save(_share.ConfigFile(_env, "eventmaps", $"{mapId}.png"));
         Write(new ActionItemTemplate { Id = templateId, Name = "Copy" }, "config", "actiontemplates", $"{templateId}.xml");
         var repo = Open();
 

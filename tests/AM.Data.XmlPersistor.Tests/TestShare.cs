@@ -13,7 +13,7 @@ public sealed class TestShare : IDisposable
 
     public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "am-test-" + Guid.NewGuid());
 
-    /// <summary>Writes an environment header, as the DTAP level does, and returns the environment's id.</summary>
+    /// <summary>Writes an environment header and returns its id.</summary>
     public Guid AddEnvironment(string name = "Test", string prefix = "T")
     {
         var id = Guid.NewGuid();
@@ -22,7 +22,7 @@ public sealed class TestShare : IDisposable
         return id;
     }
 
-    /// <summary>Registers the environments of the share, as a caller starts the library, and returns the environment's repository.</summary>
+    /// <summary>Registers the environments as a caller does and returns the environment's repository.</summary>
     public EnvironmentXmlRepository Open(Guid environmentId)
     {
         var container = DataManagerContainer.CreateDataManagerContainer();
@@ -30,11 +30,13 @@ public sealed class TestShare : IDisposable
         return (EnvironmentXmlRepository)container.GetById(environmentId).Repository;
     }
 
-    /// <summary>Reads the environment from the share again, apart from the registered repository.</summary>
+    /// <summary>Reads the environment again, apart from the registered repository.</summary>
     public EnvironmentXmlRepository Reread(Guid environmentId) => EnvironmentXmlRepository.FromEnvironmentId(environmentId);
 
     public string EnvironmentFile(Guid environmentId, params string[] parts) =>
         System.IO.Path.Combine(new[] { Path, environmentId.ToString() }.Concat(parts).ToArray());
+
+    public string ConfigFile(Guid environmentId, params string[] parts) => EnvironmentFile(environmentId, parts.Prepend("config").ToArray());
 
     public static AmLayer AddLayer(EnvironmentXmlRepository repo, Guid environmentId, string name, params AmPackage[] packages)
     {
@@ -45,10 +47,10 @@ public sealed class TestShare : IDisposable
         return layer;
     }
 
-    public static AmCollection AddCollection(EnvironmentXmlRepository repo, Guid environmentId, string name, params AmLayer[] layers)
+    public static AmCollection AddCollection(EnvironmentXmlRepository repo, Guid environmentId, string name, Guid parentId, params AmLayer[] layers)
     {
         var collection = AmCollection.NewCollection(environmentId);
-        (collection.Id, collection.Name) = (Guid.NewGuid(), name);
+        (collection.Id, collection.Name, collection.ParentId) = (Guid.NewGuid(), name, parentId);
         collection.CollectionLayers.AddRange(layers.Select(l => new AmCollectionLayer { Layer = l }));
         repo.AddCollection(collection);
         return collection;
@@ -57,7 +59,7 @@ public sealed class TestShare : IDisposable
     public void Dispose() => Directory.Delete(Path, true);
 }
 
-/// <summary>Records each report at once (Progress&lt;T&gt; reports later, on the thread pool).</summary>
+/// <summary>Records each report at once, unlike Progress&lt;T&gt;.</summary>
 public sealed class RecordingProgress : IProgress<ProgressInfo>
 {
     public List<ProgressInfo> Reports { get; } = new();
