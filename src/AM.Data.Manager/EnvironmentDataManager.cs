@@ -57,12 +57,7 @@ public class EnvironmentDataManager
 
     public void DeleteEnvironment(Guid environmentId)
     {
-        var path = GetEnvironmentPath(environmentId);
-        if (Directory.Exists(path))
-        {
-            Directory.Delete(path, true);
-        }
-
+        FileUtilities.DeleteDirectory(GetEnvironmentPath(environmentId));
         Environments.RemoveAll(e => e.Id == environmentId);
     }
 

@@ -35,14 +35,7 @@ public partial class DataManager
 
     public void DeleteImportedFile(ImportedFile importedFile) => FileUtilities.DeleteFile(Environment.GetImportedFilePath(importedFile));
 
-    public void DeleteImportedFolder(ImportedFolder importedFolder)
-    {
-        var path = Environment.GetImportedFolderPath(importedFolder);
-        if (Directory.Exists(path))
-        {
-            Directory.Delete(path, true);
-        }
-    }
+    public void DeleteImportedFolder(ImportedFolder importedFolder) => FileUtilities.DeleteDirectory(Environment.GetImportedFolderPath(importedFolder));
 
     /// <summary>Copies the imported files and folders of an action item into the target package and points its variables at the copies.</summary>
     public void ReplaceImportedVariables(ActionItem actionItem, Guid targetPackageId)

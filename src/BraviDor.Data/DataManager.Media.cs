@@ -72,18 +72,14 @@ public partial class DataManager
     /// <summary>Deletes the maintenance files of the collection and its computers.</summary>
     public void ResetMaintenance(Guid collectionId)
     {
-        var path = GetMaintenancePath(collectionId);
-        if (Directory.Exists(path))
-        {
-            Directory.Delete(path, true);
-        }
+        FileUtilities.DeleteDirectory(GetMaintenancePath(collectionId));
     }
 
     #endregion
 
     #region Media
 
-    public MediaPathResolver MediaPathResolver => new(AMFileShare);
+    public MediaPathResolver MediaPathResolver { get; }
 
     /// <summary>Reads every media of the installation, with its revisions.</summary>
     public List<MediaInfo> ReadMedia()
@@ -128,14 +124,7 @@ public partial class DataManager
 
     public string GetRevisionFolder(Guid mediaId, int revisionNo) => Path.Combine(GetMediaPath(mediaId), revisionNo.ToString());
 
-    public void DeleteMedia(MediaInfo mediaInfo)
-    {
-        var path = GetMediaPath(mediaInfo.Id);
-        if (Directory.Exists(path))
-        {
-            Directory.Delete(path, true);
-        }
-    }
+    public void DeleteMedia(MediaInfo mediaInfo) => FileUtilities.DeleteDirectory(GetMediaPath(mediaInfo.Id));
 
     /// <summary>Writes the media and, when asked and there is content, adds that content as a new revision.</summary>
     public void AddMediaSynchronous(MediaInfo mediaInfo, string contentPath, bool addRevision = true)
@@ -191,12 +180,7 @@ public partial class DataManager
     /// <summary>Removes the revision's folder and the revision from media.xml.</summary>
     public void DeleteRevision(MediaInfo mediaInfo, int revisionNo)
     {
-        var folder = GetRevisionFolder(mediaInfo.Id, revisionNo);
-        if (Directory.Exists(folder))
-        {
-            Directory.Delete(folder, true);
-        }
-
+        FileUtilities.DeleteDirectory(GetRevisionFolder(mediaInfo.Id, revisionNo));
         var stored = ReadStoredMedia(mediaInfo.Id);
         if (stored != null && stored.Revisions.RemoveAll(r => r.RevisionNo == revisionNo) > 0)
         {

@@ -35,11 +35,7 @@ public partial class DataManager
     {
         var package = Environment.Packages.First(p => p.Id == packageId);
         Environment.Packages.Remove(package);
-        if (Directory.Exists(package.Path))
-        {
-            Directory.Delete(package.Path, true);
-        }
-
+        FileUtilities.DeleteDirectory(package.Path);
         if (Environment.Variables.RemoveAll(v => v.ParentId == packageId) > 0)
         {
             WriteGlobalVariables();

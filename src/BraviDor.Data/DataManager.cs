@@ -6,6 +6,7 @@ using BraviDor.Data.Managers;
 using BraviDor.Data.Notification;
 using BraviDor.Data.Types;
 using BraviDor.Data.Utilities;
+using BraviDor.Data.XmlPersistor.Utilities.Media;
 using BraviDor.Licensing.AMLicenseReader;
 
 namespace BraviDor.Data;
@@ -30,6 +31,7 @@ public partial class DataManager
         EnvironmentUser = new EnvironmentUser(environmentUser);
         AMFileLocker = new AMFileLocker(Path.Combine(EnvironmentPath, "locks"), EnvironmentUser);
         LicenseManager = new LicenseManager();
+        MediaPathResolver = new MediaPathResolver(AMFileShare);
         ReadEnvironment();
     }
 

@@ -15,6 +15,15 @@ public static class FileUtilities
         }
     }
 
+    /// <summary>Deletes a folder with all it holds; no error when it is missing.</summary>
+    public static void DeleteDirectory(string path)
+    {
+        if (Directory.Exists(path))
+        {
+            Directory.Delete(path, true);
+        }
+    }
+
     /// <summary>Reads an image file, or returns null when there is none.</summary>
     public static Image ReadImage(string path)
     {
