@@ -33,9 +33,15 @@ public abstract class Component : IAMObject
 public class Package : Component
 {
     private Guid _packageCategoryId;
+    private PackageCategory _packageCategory;
 
+    /// <summary>The category; setting it (null too) sets <see cref="PackageCategoryId"/>.</summary>
     [XmlIgnore]
-    public PackageCategory PackageCategory { get; set; }
+    public PackageCategory PackageCategory
+    {
+        get => _packageCategory;
+        set => (_packageCategory, _packageCategoryId) = (value, value?.Id ?? Guid.Empty);
+    }
 
     public Guid PackageCategoryId
     {
@@ -59,6 +65,9 @@ public class ActionSet
     public Guid Id { get; set; }
 
     public string Name { get; set; }
+
+    /// <summary>Ids of the action items in their order, kept in package.xml.</summary>
+    public List<Guid> ActionItemIds { get; set; } = new();
 
     /// <summary>Action items; kept in the AI folder, read from package.xml only in the old format.</summary>
     public List<ActionItem> ActionItems { get; set; } = new();

@@ -50,7 +50,7 @@ public partial class DataManager
 
         try
         {
-            using var archive = ZipFile.Open(targetPath, ZipArchiveMode.Create);
+            using var archive = new ZipArchive(System.IO.File.Create(targetPath), ZipArchiveMode.Create);
             WriteEntry(archive, ManifestName, manifest);
             foreach (var exported in manifest.Packages.Select(p => p.Package))
             {

@@ -40,7 +40,7 @@ public partial class DataManager
     /// <summary>Copies the imported files and folders of an action item into the target package and points its variables at the copies.</summary>
     public void ReplaceImportedVariables(ActionItem actionItem, Guid targetPackageId)
     {
-        foreach (var variable in actionItem.Variables.Where(v => v.Value is ImportedFileSystemObject))
+        foreach (var variable in actionItem.Variables.Where(v => v.Value is ImportedFileSystemObject o && o.PackageId != targetPackageId))
         {
             var source = (ImportedFileSystemObject)variable.Value;
             var copy = source is ImportedFile ? new ImportedFile() : (ImportedFileSystemObject)new ImportedFolder();
@@ -97,12 +97,10 @@ public partial class DataManager
         var copy = CopyEntity(original);
         (copy.Id, copy.Name, copy.Path, copy.Version) = (idOfCopy, nameOfCopy, null, new AMVersion(0, Environment.Prefix));
         copy.PackageCategory = Environment.PackageCategories.FirstOrDefault(c => c.Id == packageCategory?.Id);
-        copy.PackageCategoryId = copy.PackageCategory?.Id ?? Guid.Empty;
-        copy.PrivateVariables.ForEach(v => v.ParentId = idOfCopy);
         EnvironmentDataManager.CopyDirectoryDeep(original.Path, Path.Combine(ConfigPath, "packages", idOfCopy.ToString()));
 
+        TakeOwnership(copy);
         InsertPackage(copy);
-        copy.ActionSets.SelectMany(s => s.ActionItems).ToList().ForEach(a => ReplaceImportedVariables(a, idOfCopy));
         WritePrivateVariables(copy);
         EditActionItems(idOfCopy);
 
@@ -139,14 +137,35 @@ public partial class DataManager
         amProgress?.Report(new ProgressInfo { Percentage = 100, Message = $"{amObject.Name} copied to {nameOfCopy}." });
     }
 
-    /// <summary>Reads the action items that were copied into the AI folder of a package of the environment.</summary>
+    /// <summary>
+    /// Reads the action items that were copied into the AI folder of a package of the environment and copies
+    /// the imported folders that they name from beside the AI folder they were copied from.
+    /// </summary>
     public void PerformFileOperationsSynchronously(string sourcePath, string targetPath)
     {
         var package = Environment.Packages.FirstOrDefault(p => Path.GetFullPath(GetActionItemsPath(p)) == Path.GetFullPath(targetPath));
-        if (package != null)
+        if (package == null)
         {
-            ReadActionItems(package.Id);
+            return;
         }
+
+        ReadActionItems(package.Id);
+        foreach (var folder in package.ActionSets.SelectMany(s => s.ActionItems).SelectMany(a => a.Variables).Select(v => v.Value).OfType<ImportedFolder>())
+        {
+            var folderPath = GetImportedPath(folder);
+            var originPath = Path.Combine(sourcePath, Path.GetRelativePath(targetPath, folderPath));
+            if (Directory.Exists(originPath))
+            {
+                EnvironmentDataManager.CopyDirectoryDeep(originPath, folderPath);
+            }
+        }
+    }
+
+    /// <summary>Makes the package the parent of its private variables and gives its action items their own copies of the files they import.</summary>
+    private void TakeOwnership(Package package)
+    {
+        package.PrivateVariables.ForEach(v => v.ParentId = package.Id);
+        package.ActionSets.SelectMany(s => s.ActionItems).ToList().ForEach(a => ReplaceImportedVariables(a, package.Id));
     }
 
     private static T CopyEntity<T>(T original) where T : new()

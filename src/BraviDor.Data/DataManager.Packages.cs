@@ -12,20 +12,31 @@ public partial class DataManager
 
     public void InsertPackage(Package package) => InsertPackage(package, ChangeType.Added);
 
-    /// <summary>Adds the package, or replaces the one with its id, and writes its package.xml.</summary>
+    /// <summary>
+    /// Adds the package, or replaces the one with its id, and writes its package.xml, the action items
+    /// and the private variables it holds (files already there stay).
+    /// </summary>
     public void InsertPackage(Package package, ChangeType changeType)
     {
         package.Path = Path.Combine(ConfigPath, "packages", package.Id.ToString());
+        package.Version = InitialVersion(package.Version);
         Environment.Packages.RemoveAll(p => p.Id == package.Id);
         Environment.Packages.Add(package);
         WriteComponent(package);
+        package.ActionSets.SelectMany(s => s.ActionItems).ToList().ForEach(a => SaveActionItem(package, a));
+        if (package.PrivateVariables.Any())
+        {
+            WritePrivateVariables(package);
+        }
+
         LinkReferences();
         Audit(package, changeType);
     }
 
-    /// <summary>Saves the package with its action items and private variables.</summary>
+    /// <summary>Saves the package with its action items and private variables, which it takes as its own.</summary>
     public void EditPackage(Package package)
     {
+        TakeOwnership(package);
         SavePackageToEnvironment(package, true, true);
         WritePrivateVariables(package);
         EditActionItems(package.Id);
@@ -54,6 +65,7 @@ public partial class DataManager
         var index = Environment.Packages.FindIndex(p => p.Id == package.Id);
         package.Path ??= Environment.Packages[index].Path;
         Environment.Packages[index] = package;
+        package.Version.Prefix ??= Environment.Prefix;
         if (updateVersion)
         {
             package.Version.VersionNumber++;

@@ -25,6 +25,7 @@ public partial class DataManager
     public void EditLayer(Guid layerId, bool updateVersion)
     {
         var layer = Find(Environment.Layers, layerId);
+        layer.Version.Prefix ??= Environment.Prefix;
         if (updateVersion)
         {
             layer.Version.VersionNumber++;
@@ -136,7 +137,7 @@ public partial class DataManager
 
     #region Helpers
 
-    /// <summary>Starts a version that has none set at 0 with the environment's prefix, in place (the business object shares it).</summary>
+    /// <summary>Starts a version that has none set at 0 with the environment's prefix.</summary>
     private AMVersion InitialVersion(AMVersion version)
     {
         version ??= new AMVersion();

@@ -177,7 +177,7 @@ public partial class DataManager
 
     private static string GetActionItemsPath(Package package) => Path.Combine(package.Path, "AI");
 
-    /// <summary>Reads the action items of a package from its AI folder into its action sets.</summary>
+    /// <summary>Reads the action items of a package from its AI folder into its action sets, in the order package.xml keeps.</summary>
     public void ReadActionItems(Guid packageId)
     {
         var package = Environment.Packages.First(p => p.Id == packageId);
@@ -199,6 +199,8 @@ public partial class DataManager
             actionSet.ActionItems.RemoveAll(a => a.Id == actionItem.Id);
             actionSet.ActionItems.Add(actionItem);
         }
+
+        package.ActionSets.ForEach(s => s.ActionItems = s.ActionItems.OrderBy(a => s.ActionItemIds.IndexOf(a.Id)).ToList());
     }
 
     /// <summary>Writes the action items of a package to its AI folder and the package without them.</summary>
@@ -237,6 +239,8 @@ public partial class DataManager
         component.Path ??= Path.Combine(ConfigPath, component is Plugin ? "plugins" : "packages", component.Id.ToString());
         if (component is Package package)
         {
+            // a package read without its action items (an import) keeps the order it was stored with
+            package.ActionSets.Where(s => s.ActionItems.Any()).ToList().ForEach(s => s.ActionItemIds = s.ActionItems.Select(a => a.Id).ToList());
             FileUtilities.WriteXml(Path.Combine(package.Path, "package.xml"), package);
         }
         else

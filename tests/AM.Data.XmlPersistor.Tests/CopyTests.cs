@@ -13,11 +13,16 @@ public class CopyTests
         var package = PackageTests.NewPackage(environmentId, name);
         repo.AddPackage(package);
         File.WriteAllText(AmTemp.NewTempFile("setup.txt"), "setup");
-        var file = repo.ImportFile("setup.txt", "*.txt;*.msi", package.Id, Guid.NewGuid());
-        var variable = AmVariable.NewAmVariable(environmentId);
-        (variable.Id, variable.Name, variable.Value, variable.Type) = (Guid.NewGuid(), "Setup", file, typeof(ImportedFile));
+        var folder = Directory.CreateDirectory(AmTemp.NewTempFile("Drivers/x64")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(folder, "x64", "b.sys"), "b");
         package = repo.GetPackage(package.Id);
-        package.AllActionSets[0].ActionItems[0].Variables.Add(variable);
+        foreach (var value in new object[] { repo.ImportFile("setup.txt", "*.txt;*.msi", package.Id, Guid.NewGuid()), repo.ImportFolder(folder, package.Id, Guid.NewGuid()) })
+        {
+            var variable = AmVariable.NewAmVariable(environmentId);
+            (variable.Id, variable.Name, variable.Value, variable.Type) = (Guid.NewGuid(), "Setup", value, value.GetType());
+            package.AllActionSets[0].ActionItems[0].Variables.Add(variable);
+        }
+
         repo.UpdatePackage(package);
         return repo.GetPackage(package.Id);
     }
@@ -25,26 +30,20 @@ public class CopyTests
     internal static ImportedFile FileOf(AmPackage package) => (ImportedFile)package.AllActionSets[0].ActionItems[0].Variables[0].Value;
 
     [Fact]
-    public void FilesAndFoldersAreImportedAndDeleted()
+    public void FilesAreImportedThroughTheirExtensionFilterAndDeleted()
     {
         using var share = new TestShare();
-        var id = share.AddEnvironment();
-        var repo = share.Open(id);
+        var repo = share.Open(share.AddEnvironment());
         var packageId = Guid.NewGuid();
         File.WriteAllText(AmTemp.NewTempFile("readme.pdf"), "pdf");
-        var folder = Directory.CreateDirectory(Path.Combine(share.Path, "docs"));
-        File.WriteAllText(Path.Combine(folder.FullName, "a.txt"), "a");
 
         Assert.Throws<ArgumentException>(() => repo.ImportFile("readme.pdf", "*.txt", packageId, Guid.NewGuid()));
         var file = repo.ImportFile("readme.pdf", "Documents (*.pdf)|*.pdf", packageId, Guid.NewGuid());
-        var importedFolder = repo.ImportFolder(folder.FullName, packageId, Guid.NewGuid());
 
         Assert.Equal("pdf", File.ReadAllText(repo.GetImportedFileSystemObjectPath(file)));
         Assert.Equal(repo.GetImportedFilePath(file), repo.GetImportedFileOrFolderPath(file));
-        Assert.True(File.Exists(Path.Combine(repo.GetImportedFileOrFolderPath(importedFolder), "a.txt")));
         repo.DeleteImportedFile(file);
-        repo.DeleteImportedFolder(importedFolder);
-        Assert.Equal((string.Empty, string.Empty), (repo.GetImportedFileOrFolderPath(file), repo.GetImportedFileOrFolderPath(importedFolder)));
+        Assert.Equal(string.Empty, repo.GetImportedFileOrFolderPath(file));
     }
 
     [Fact]
@@ -56,6 +55,8 @@ public class CopyTests
         var package = AddPackageWithFile(repo, id);
         var targetId = Guid.NewGuid();
         var originalFile = FileOf(package);
+        var folder = package.AllActionSets[0].ActionItems[0].Variables[1].Value;
+        Assert.True(File.Exists(Path.Combine(repo.GetImportedFileOrFolderPath(folder), "x64", "b.sys")));
         var actionItem = package.AllActionSets[0].ActionItems[0];
         repo.ReplaceImportedVariables(actionItem, targetId);
         var copy = (ImportedFile)actionItem.Variables[0].Value;
@@ -65,7 +66,7 @@ public class CopyTests
         var original = repo.GetPackage(package.Id);
         original.AllActionSets[0].ActionItems.Clear();
         repo.UpdatePackage(original);
-        Assert.False(File.Exists(repo.GetImportedFilePath(originalFile)));
+        Assert.Equal((false, ""), (File.Exists(repo.GetImportedFilePath(originalFile)), repo.GetImportedFileOrFolderPath(folder)));
         Assert.True(File.Exists(repo.GetImportedFilePath(copy)));
     }
 
@@ -78,6 +79,7 @@ public class CopyTests
         var package = AddPackageWithFile(repo, id);
         var layer = TestShare.AddLayer(repo, id, "Base", package);
         var collection = TestShare.AddCollection(repo, id, "Sales", default, layer);
+        repo.AddSettingFilter(package.Id, new AmVariableFilter { Id = Guid.NewGuid(), Variable = package.GlobalVariables[0], FilterExpression = "(os)" });
 
         var duplicate = repo.DuplicatePackage(package);
         var copyId = Guid.NewGuid();
@@ -89,6 +91,8 @@ public class CopyTests
 
         var read = share.Reread(id);
         Assert.Equal("Office (1)", duplicate.Name);
+        var duplicateVariable = Assert.Single(duplicate.GlobalVariables);
+        Assert.Same(duplicateVariable, Assert.Single(duplicateVariable.VariableFilters).Variable);
         foreach (var copy in new[] { read.GetPackage(duplicate.Id), read.GetPackage(copyId) })
         {
             Assert.Equal(copy.Id, FileOf(copy).PackageId);
@@ -116,7 +120,14 @@ public class CopyTests
         (layerClone.Id, layerClone.Name, layerClone.CloneDetails) = (Guid.NewGuid(), "Base clone", new CloneDetails { IsClone = true, OriginalObject = layer });
         repo.AddLayer(layerClone);
 
+        Assert.Equal(1, repo.GetPackage(package.Id).Version.VersionNumber);
+        var edited = repo.GetPackage(clone.Id);
+        edited.PrivateVariables[0].Value = "changed";
+        edited.AllActionSets[0].ActionItems.Clear();
+        repo.UpdatePackage(edited);
         var read = share.Reread(id);
+        var original = read.GetPackage(package.Id);
+        Assert.Equal(("Secret value", true), (original.PrivateVariables[0].Value, File.Exists(read.GetImportedFilePath(FileOf(original)))));
         Assert.Equal("Office clone", read.GetPackage(clone.Id).Name);
         Assert.Equal("Base clone", read.GetLayer(layerClone.Id).Name);
 
@@ -142,6 +153,7 @@ public class CopyTests
         var read = share.Reread(targetId);
         var clone = read.GetPackage(package.Id);
         Assert.Equal("setup", File.ReadAllText(read.GetImportedFilePath(FileOf(clone))));
+        Assert.True(File.Exists(Path.Combine(read.GetImportedFileOrFolderPath(clone.AllActionSets[0].ActionItems[0].Variables[1].Value), "x64", "b.sys")));
         Assert.Equal((1, 1), (clone.GlobalVariables.Count, clone.PrivateVariables.Count));
     }
 }

@@ -97,6 +97,7 @@ public class DashboardMediaTests
         stored = repo.GetMedia(media.Id);
         stored.Revisions.Add(Revision(file));
         repo.UpdateMedia(stored);
+        repo.UpdateMedia(stored);
 
         Assert.Equal(new[] { 2, 3 }, repo.GetMedia(media.Id).Revisions.Select(r => r.RevisionNo));
         Assert.False(Directory.Exists(repo.GetRevisionFolder(media.Id, 1)));

@@ -78,6 +78,7 @@ public class ExportTests
         using var cancellation = new CancellationTokenSource();
         var progress = new RecordingProgress { OnReport = cancellation.Cancel };
 
+        await repo.ExportAMData(package.Id, false, null, CancellationToken.None, "cancelled.zip");
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => repo.ExportAMData(package.Id, false, progress, cancellation.Token, "cancelled.zip"));
         Assert.Single(progress.Reports);
         Assert.False(File.Exists(AmTemp.NewTempFile("cancelled.zip")));

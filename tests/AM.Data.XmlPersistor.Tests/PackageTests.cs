@@ -34,14 +34,15 @@ public class PackageTests
         var id = share.AddEnvironment();
         var repo = share.Open(id);
         var package = NewPackage(id, "Office");
+        package.AllActionSets[0].ActionItems.Add(new AmActionItem { Name = "Run", ActionSetId = package.AllActionSets[0].Id });
 
         repo.AddPackage(package);
 
         var read = share.Reread(id).GetPackage(package.Id);
         Assert.Equal("InstallPath value", Assert.Single(read.GlobalVariables).Value);
         Assert.Equal("Secret", Assert.Single(read.PrivateVariables).Name);
-        Assert.Equal("Copy", Assert.Single(Assert.Single(read.AllActionSets).ActionItems).Name);
-        Assert.False(read.Icon.IsEmpty);
+        Assert.Equal("Copy Run", string.Join(" ", Assert.Single(read.AllActionSets).ActionItems.Select(a => a.Name)));
+        Assert.Equal((false, "T"), (read.Icon.IsEmpty, read.Version.Prefix));
         Assert.Equal("Office (1)", repo.GetAvailablePackageName("Office"));
         Assert.Equal((1, 1), (repo.GetPackageCount(), repo.GetAllPackagesLightweight().Count()));
         Assert.Equal("Office", Assert.Single(repo.GetAllPackages()).Name);
@@ -75,6 +76,8 @@ public class PackageTests
         var read = share.Reread(id);
         Assert.Equal(new[] { "Office 2", "Visio" }, read.GetAllPackages().Select(p => p.Name).OrderBy(n => n));
         Assert.Contains(read.ReadAuditingRecords(), r => r.ObjectName == "Visio" && r.ChangeType == ChangeType.Modified);
+        var visio = read.GetAllPackages().Single(p => p.Name == "Visio");
+        Assert.Equal((1, 1), (visio.AllActionSets[0].ActionItems.Count, visio.PrivateVariables.Count));
     }
 
     [Fact]
@@ -86,18 +89,24 @@ public class PackageTests
         var package = NewPackage(id, "Office");
         var filtered = package.GlobalVariables[0];
         filtered.VariableFilters.Add(new AmVariableFilter { Id = Guid.NewGuid(), Variable = filtered, Value = "x64", FilterExpression = "(arch)" });
+        package.PackageCategory = AmPackageCategory.NewPackageCategory(id);
+        (package.PackageCategory.Id, package.PackageCategory.Name) = (Guid.NewGuid(), "Apps");
+        repo.AddPackageCategory(package.PackageCategory);
         repo.AddPackage(package);
 
-        var update = repo.GetPackage(package.Id);
+        var update = (repo = share.Open(id)).GetPackage(package.Id);
+        Assert.Equal("Apps", update.PackageCategory.Name);
         update.PrivateVariables.Clear();
         update.GlobalVariables[0].Value = "D:/";
         update.GlobalVariables[0].VariableFilters[0].FilterExpression = "(os)";
         update.GlobalVariables.Add(NewVariable(id, "Language", true));
         update.AllActionSets[0].ActionItems.Clear();
+        update.PackageCategory = null;
         repo.UpdatePackage(update);
 
         var read = share.Reread(id).GetPackage(package.Id);
         Assert.Empty(read.PrivateVariables);
+        Assert.Null(read.PackageCategory);
         Assert.Empty(read.AllActionSets[0].ActionItems);
         Assert.Empty(Directory.GetFiles(share.ConfigFile(id, "packages", package.Id.ToString(), "AI")));
         var installPath = read.GlobalVariables.Single(v => v.Name == "InstallPath");
@@ -126,7 +135,7 @@ public class PackageTests
         Assert.Equal("Run", repo.GetPackage(packageId).AllActionSets[0].ActionItems.Single().Name);
         var aiFile = share.ConfigFile(id, "packages", packageId.ToString(), "AI", $"{actionItemId}.xml");
         Assert.True(System.IO.File.Exists(aiFile));
-        Assert.DoesNotContain("ActionItem", System.IO.File.ReadAllText(packageXml));
+        Assert.DoesNotContain("<ActionItems>", System.IO.File.ReadAllText(packageXml));
         Assert.Equal("Run", share.Reread(id).GetPackage(packageId).AllActionSets[0].ActionItems.Single().Name);
         Directory.Delete(Path.GetDirectoryName(aiFile), true);
         repo.SaveActionItems(packageId);

@@ -48,7 +48,8 @@ public sealed class StructureTests : IDisposable
 
         var read = Reread().GetLayer(layer.Id);
         Assert.Equal(("Core", 1, "T", "Office"), (read.Name, read.Version.VersionNumber, read.Version.Prefix, read.LayerPackages[0].Package.Name));
-        Assert.Equal(("Core", 1), (repo.GetLayerLightweight(layer.Id).Name, repo.GetAllLayersLightweight().Count()));
+        repo.GetLayer(layer.Id).Version.VersionNumber = 42;
+        Assert.Equal(("Core", 1, 1), (repo.GetLayerLightweight(layer.Id).Name, repo.GetLayer(layer.Id).Version.VersionNumber, repo.GetAllLayersLightweight().Count()));
         repo.DeleteLayer(layer.Id);
         Assert.Equal((0, 0), (Reread().GetLayerCount(), Reread().GetCollection(collection.Id).CollectionLayers.Count));
         var audit = repo.ReadAuditingRecords().Where(r => r.ObjectType == "Layer").Select(r => r.ChangeType);

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Reflection;
 using BraviDor.Data.BusinessObjects.Mapper.TargetedMapping;
+using BraviDor.Data.Types;
 
 namespace BraviDor.Data.BusinessObjects.Mapper;
 
@@ -8,6 +9,8 @@ namespace BraviDor.Data.BusinessObjects.Mapper;
 /// Copies the public properties of one object onto the properties of another with the same name,
 /// or the counterpart named by <see cref="MapToAttribute"/>. Lists are filled with mapped elements,
 /// other objects are mapped into new instances; an object met twice maps to the same target.
+/// A value that fits the target is assigned, unless it was mapped already (its target is) or is an
+/// <see cref="AMVersion"/> (each target gets its own).
 /// </summary>
 public class ObjectMapper
 {
@@ -89,7 +92,9 @@ public class ObjectMapper
             return;
         }
 
-        if (value == null ? !targetType.IsValueType : targetType.IsInstanceOfType(value))
+        if (value == null
+                ? !targetType.IsValueType
+                : targetType.IsInstanceOfType(value) && value is not AMVersion && !targetType.IsInstanceOfType(_mappedObjects.GetValueOrDefault(value)))
         {
             targetProperty.SetValue(target, value);
         }

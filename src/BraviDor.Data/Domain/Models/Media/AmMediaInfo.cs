@@ -38,8 +38,8 @@ public class AmMediaRevision
 
     public bool IsNew { get; private set; } = true;
 
-    /// <summary>Marks the revision as stored.</summary>
-    public void MarkOld() => IsNew = false;
+    /// <summary>Marks the revision as stored: it has no content left to store.</summary>
+    public void MarkOld() => (IsNew, RevisionContents) = (false, new AmRevisionContents());
 }
 
 public class AmRevisionContents
