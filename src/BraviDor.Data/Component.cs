@@ -32,7 +32,6 @@ public abstract class Component : IAMObject
 
 public class Package : Component
 {
-    private Guid _packageCategoryId;
     private PackageCategory _packageCategory;
 
     /// <summary>The category; setting it (null too) sets <see cref="PackageCategoryId"/>.</summary>
@@ -40,14 +39,10 @@ public class Package : Component
     public PackageCategory PackageCategory
     {
         get => _packageCategory;
-        set => (_packageCategory, _packageCategoryId) = (value, value?.Id ?? Guid.Empty);
+        set => (_packageCategory, PackageCategoryId) = (value, value?.Id ?? Guid.Empty);
     }
 
-    public Guid PackageCategoryId
-    {
-        get => PackageCategory?.Id ?? _packageCategoryId;
-        set => _packageCategoryId = value;
-    }
+    public Guid PackageCategoryId { get; set; }
 
     public List<ActionSet> ActionSets { get; set; } = new();
 

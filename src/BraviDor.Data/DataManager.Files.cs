@@ -101,7 +101,6 @@ public partial class DataManager
 
         TakeOwnership(copy);
         InsertPackage(copy);
-        WritePrivateVariables(copy);
         EditActionItems(idOfCopy);
 
         foreach (var variable in Environment.Variables.Where(v => v.ParentId == original.Id).ToList())
