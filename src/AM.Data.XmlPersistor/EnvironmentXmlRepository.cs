@@ -475,6 +475,7 @@ public class EnvironmentXmlRepository : IAMRepository
 
         ObjectMapper.From(layer).To(origLayer);
         _manager.EditLayer(layer.Id, updateVersion);
+        ObjectMapper.From(origLayer.Version).To(layer.Version);
     }
 
     public void InsertLayer(AmLayer layer)
@@ -1018,6 +1019,7 @@ public class EnvironmentXmlRepository : IAMRepository
         }
 
         _manager.SavePackageToEnvironment(origPackage, true, true);
+        ObjectMapper.From(origPackage.Version).To(package.Version);
         
         SavePackageElements(package, origPackage, oldVariableList, globalVariablesOld, oldVariableFilters);
         IconUtilities.SaveIcon(origPackage.IconPath, package.Icon);

@@ -103,6 +103,7 @@ public class PackageTests
         update.AllActionSets[0].ActionItems.Clear();
         update.PackageCategory = null;
         repo.UpdatePackage(update);
+        repo.UpdatePackage(update);
 
         var read = share.Reread(id).GetPackage(package.Id);
         Assert.Empty(read.PrivateVariables);
@@ -112,7 +113,7 @@ public class PackageTests
         var installPath = read.GlobalVariables.Single(v => v.Name == "InstallPath");
         Assert.Equal(("D:/", "(os)"), (installPath.Value, Assert.Single(installPath.VariableFilters).FilterExpression));
         Assert.Contains(read.GlobalVariables, v => v.Name == "Language");
-        Assert.Equal(1, read.Version.VersionNumber);
+        Assert.Equal(2, read.Version.VersionNumber);
     }
 
     [Fact]

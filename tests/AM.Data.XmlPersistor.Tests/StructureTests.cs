@@ -43,17 +43,18 @@ public sealed class StructureTests : IDisposable
         Assert.Equal((true, false), (repo.ValidateLayerName("Base", false), repo.ValidateLayerName("Base", true)));
         layer.Name = "Core";
         repo.UpdateLayer(layer);
+        repo.UpdateLayer(layer);
         repo.InsertLayer(repo.GetLayer(layer.Id), ChangeType.Modified);
         var collection = AddCollection("Desktops", default, layer);
 
         var read = Reread().GetLayer(layer.Id);
-        Assert.Equal(("Core", 1, "T", "Office"), (read.Name, read.Version.VersionNumber, read.Version.Prefix, read.LayerPackages[0].Package.Name));
+        Assert.Equal(("Core", 2, "T", "Office"), (read.Name, read.Version.VersionNumber, read.Version.Prefix, read.LayerPackages[0].Package.Name));
         repo.GetLayer(layer.Id).Version.VersionNumber = 42;
-        Assert.Equal(("Core", 1, 1), (repo.GetLayerLightweight(layer.Id).Name, repo.GetLayer(layer.Id).Version.VersionNumber, repo.GetAllLayersLightweight().Count()));
+        Assert.Equal(("Core", 2, 1), (repo.GetLayerLightweight(layer.Id).Name, repo.GetLayer(layer.Id).Version.VersionNumber, repo.GetAllLayersLightweight().Count()));
         repo.DeleteLayer(layer.Id);
         Assert.Equal((0, 0), (Reread().GetLayerCount(), Reread().GetCollection(collection.Id).CollectionLayers.Count));
         var audit = repo.ReadAuditingRecords().Where(r => r.ObjectType == "Layer").Select(r => r.ChangeType);
-        Assert.Equal("Added Modified Modified Deleted", string.Join(" ", audit));
+        Assert.Equal("Added Modified Modified Modified Deleted", string.Join(" ", audit));
     }
 
     [Fact]
