@@ -21,7 +21,7 @@ namespace BraviDor.Data.XmlPersistor
 		/// </summary>
 		protected DataManagerContainer()
 		{
-			DataManagers.Add(GetDefaultDataManager());
+			Register(GetDefaultDataManager());
 		}
 
 		/// <summary>

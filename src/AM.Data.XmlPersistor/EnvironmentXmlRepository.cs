@@ -1528,7 +1528,6 @@ public class EnvironmentXmlRepository : IAMRepository
         if (amMediaInfo.DeletedRevisions.Any())
         {
             amMediaInfo.DeletedRevisions.ForEach(r => { _manager.DeleteRevision(mediaInfo, r.RevisionNo); });
-            return;
         }
 
         amMediaInfo.Revisions.ForEach(r =>
@@ -1616,7 +1615,7 @@ public class EnvironmentXmlRepository : IAMRepository
     public void AddAuditingRecord(Guid objectId, string objectName, string objectType,
         ChangeType changeType, [Optional] string environmentUser)
     {
-        _manager.AddAuditingRecord(objectId, objectName, objectType, changeType, "");
+        _manager.AddAuditingRecord(objectId, objectName, objectType, changeType, environmentUser);
     }
 
     public void DeleteAllAuditingRecords()

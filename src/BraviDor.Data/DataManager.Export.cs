@@ -147,7 +147,13 @@ public partial class DataManager
             for (var i = 0; i < entries.Count; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var target = Path.Combine(entries[i].FullName.StartsWith("media/") ? AMFileShare : EnvironmentPath, entries[i].FullName);
+                var root = entries[i].FullName.StartsWith("media/") ? AMFileShare : EnvironmentPath;
+                var target = Path.GetFullPath(Path.Combine(root, entries[i].FullName));
+                if (!target.StartsWith(Path.GetFullPath(Path.Combine(root, prefixes.Append("media/").First(entries[i].FullName.StartsWith)))))
+                {
+                    throw new IOException($"The archive entry {entries[i].FullName} lies outside the folder it belongs to.");
+                }
+
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 entries[i].ExtractToFile(target, true);
                 Report(progress, i + 1, entries.Count, target);

@@ -64,6 +64,7 @@ namespace BraviDor.Data.XmlPersistor.Utilities
 
       if (typeof(T) == typeof(AmPackage))
       {
+        _domainItems = GetPackageCategoryItems().ToList();
         domainItems = GetPackageItems().ToList();
       }
       else if (typeof(T) == typeof(AmCollection))

@@ -93,8 +93,6 @@ public class DashboardMediaTests
 
         var stored = repo.GetMedia(media.Id);
         stored.DeletedRevisions.Add(stored.Revisions[0]);
-        repo.UpdateMedia(stored);
-        stored = repo.GetMedia(media.Id);
         stored.Revisions.Add(Revision(file));
         repo.UpdateMedia(stored);
         repo.UpdateMedia(stored);

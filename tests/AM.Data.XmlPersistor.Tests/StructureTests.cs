@@ -164,6 +164,7 @@ public sealed class StructureTests : IDisposable
         var items = Reread().GetAllDomainItems();
         string ParentOf(Guid id) => items.Single(i => i.BusinessItem.Id == id).Parent.Name;
         Assert.Equal(("All", "Desktops", "Apps"), (ParentOf(child.Id), ParentOf(computer.Id), ParentOf(pid)));
+        Assert.Equal("Apps", Assert.Single(repo.GetDomainItemsOfType<AmPackage>()).Parent?.Name);
         Assert.Equal("MS Office EN 16", Assert.Single(repo.GetDomainItemsOfType<AmMediaInfo>()).BusinessItem.Name);
         Assert.Equal(new[] { "Collection", "Collection", "Layer", "Package" }, repo.GetEnvironmentObjects().Select(o => o.Type));
     }

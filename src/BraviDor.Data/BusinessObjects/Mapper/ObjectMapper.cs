@@ -144,7 +144,7 @@ public class ObjectMapper
 
     private static Type GetElementType(Type type)
     {
-        if (type == typeof(string))
+        if (type == typeof(string) || type.IsArray)
         {
             return null;
         }
