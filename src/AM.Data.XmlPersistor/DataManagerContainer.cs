@@ -110,7 +110,7 @@ namespace BraviDor.Data.XmlPersistor
 		/// <exception cref="EnvironmentDoesntExistException">If no matching data manager is found.</exception>
 		public IEnvironmentManager GetByName(string environmentName)
 		{
-			return RequestDataManager(_ => DataManagers.FirstOrDefault(dm => dm.EnvironmentName == _), environmentName, UnregisteredEnvironmentNameMessage);
+			return RequestDataManager(name => DataManagers.FirstOrDefault(dm => dm.EnvironmentName == name), environmentName, UnregisteredEnvironmentNameMessage);
 		}
 
 		/// <summary>

@@ -121,9 +121,9 @@ public class EnvironmentXmlRepository : IAMRepository
         var plugin = EntityUtilities.GetPlugin(pluginId);
         if (plugin == null) return null;
 
-        var amencapsulation = AmPlugin.NewAmPlugin();
-        ObjectMapper.From(plugin).To(amencapsulation);
-        amencapsulation.Icon = AmIcon.FromImage(plugin.GetIcon());
+        var amPlugin = AmPlugin.NewAmPlugin();
+        ObjectMapper.From(plugin).To(amPlugin);
+        amPlugin.Icon = AmIcon.FromImage(plugin.GetIcon());
 
         var globalVariables = _manager.Environment.Variables.Where(v => v.ParentId == pluginId).ToList();
 
@@ -131,7 +131,7 @@ public class EnvironmentXmlRepository : IAMRepository
         {
             var amGlobalVariable = AmVariable.NewAmVariable(_environmentId);
             ObjectMapper.From(globalVariable).To(amGlobalVariable);
-            amencapsulation.GlobalVariables.Add(amGlobalVariable);
+            amPlugin.GlobalVariables.Add(amGlobalVariable);
         }
 
         var privateVariables = plugin.PrivateVariables.Select(v =>
@@ -140,9 +140,9 @@ public class EnvironmentXmlRepository : IAMRepository
             ObjectMapper.From(v).To(amVariable);
             return amVariable;
         });
-        amencapsulation.PrivateVariables.AddRange(privateVariables);
+        amPlugin.PrivateVariables.AddRange(privateVariables);
 
-        return amencapsulation;
+        return amPlugin;
     }
 
     public void UpdatePluginVariables(List<AmVariable> updatedVariables)
@@ -1650,14 +1650,14 @@ public class EnvironmentXmlRepository : IAMRepository
 
     public IList<IDomainItem> GetAllDomainItems()
     {
-        var manager = new DomainItemHandler(_manager);
-        return manager.GetAllDomainItems();
+        var domainItemHandler = new DomainItemHandler(_manager);
+        return domainItemHandler.GetAllDomainItems();
     }
     
     public IList<IDomainItem> GetDomainItemsOfType<T>()
     {
-        var manager = new DomainItemHandler(_manager);
-        return manager.GetDomainItems<T>();
+        var domainItemHandler = new DomainItemHandler(_manager);
+        return domainItemHandler.GetDomainItems<T>();
     }
 
     #endregion

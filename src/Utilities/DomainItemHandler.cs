@@ -151,11 +151,11 @@ namespace BraviDor.Data.XmlPersistor.Utilities
 
         if (packageCategoryEntity is not null && packageCategoryEntity.ParentId != Guid.Empty)
         {
-          var parentCollection = packageCategoryList.FirstOrDefault(c => c.BusinessItem.Id == packageCategoryEntity.ParentId);
+          var parentPackageCategory = packageCategoryList.FirstOrDefault(c => c.BusinessItem.Id == packageCategoryEntity.ParentId);
 
-          if (parentCollection is not null)
+          if (parentPackageCategory is not null)
           {
-            packageCategoryDomainItem.Parent = parentCollection.BusinessItem;
+            packageCategoryDomainItem.Parent = parentPackageCategory.BusinessItem;
           }
         }
       }
@@ -231,10 +231,10 @@ namespace BraviDor.Data.XmlPersistor.Utilities
       {
         var collection = collections.FirstOrDefault(col => col.BusinessItem.Id == computer.CollectionId);
 
-        var collectionId = collection?.BusinessItem;
+        var parentCollection = collection?.BusinessItem;
 
         var computerItem = new AmDomainItem(new Placeholder(computer),
-          new Criteria(typeof(AmComputer), computer.Id.ToString(), _manager.EnvironmentId.ToString()), collectionId);
+          new Criteria(typeof(AmComputer), computer.Id.ToString(), _manager.EnvironmentId.ToString()), parentCollection);
 
         computerList.Add(computerItem);
       }

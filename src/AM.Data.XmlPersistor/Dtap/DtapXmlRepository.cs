@@ -60,8 +60,8 @@ namespace BraviDor.Data.XmlPersistor.Dtap
             if (amDtapChain is not null)
             {
                 //map all environments (first level only)
-                var tEnvironment = amDtapChain.Environments.First(e => e.Id == amEnvironment.Id);
-                BusinessObjectsMapper.ObjectMapper.From(amEnvironment).To(tEnvironment);
+                var chainEnvironment = amDtapChain.Environments.First(e => e.Id == amEnvironment.Id);
+                BusinessObjectsMapper.ObjectMapper.From(amEnvironment).To(chainEnvironment);
 
                 EditDtapChain(amDtapChain);
             }
@@ -153,9 +153,9 @@ namespace BraviDor.Data.XmlPersistor.Dtap
         /// <param name="dtapChain">The DTAP chain.</param>
         public void AddDtapChain(AmDtapChain dtapChain)
         {
-            var newEnvironment = new DtapChain();
-            BusinessObjectsMapper.ObjectMapper.From(dtapChain).To(newEnvironment);
-            _manager.AddDtapChain(newEnvironment);
+            var newDtapChain = new DtapChain();
+            BusinessObjectsMapper.ObjectMapper.From(dtapChain).To(newDtapChain);
+            _manager.AddDtapChain(newDtapChain);
         }
 
         /// <summary>

@@ -7,12 +7,12 @@ namespace BraviDor.Data.XmlPersistor.Utilities.Collection
     {
         public static Image GetCollectionImage(BraviDor.Data.Collection collection, DataManager manager)
         {
-            var par = manager.Environment.EventMap.FirstOrDefault(e => e.Id == collection.EventMapId);
-            if (par == null)
+            var eventMap = manager.Environment.EventMap.FirstOrDefault(e => e.Id == collection.EventMapId);
+            if (eventMap == null)
             {
                 return null;
             }
-            return par.GetIcon();
+            return eventMap.GetIcon();
         }
     }
 }
