@@ -45,7 +45,7 @@ using BraviDor.Data.ErrorHandling;
 using BraviDor.Data.Licensing;
 using BraviDor.Data.Utilities;
 using BraviDor.Data.XmlPersistor.Utilities.Media;
-using Environment = Environment;
+using Environment = BraviDor.Data.Environment;
 
 using System.Xml.Linq;
 using Image = System.Drawing.Image;
@@ -420,7 +420,7 @@ public class EnvironmentXmlRepository : IAMRepository
             return false;
         }
 
-        if (objectToExport is Collection collection)
+        if (objectToExport is Collection)
         {
             var childCollectionIds = GetChildCollectionIds(lockableObjectId);
             return IsCollectionGraphLocked(lockableObjectId) || childCollectionIds.Any(IsCollectionGraphLocked);
@@ -683,7 +683,7 @@ public class EnvironmentXmlRepository : IAMRepository
         var amEventMap = AmEventMap.NewEventMap();
         ObjectMapper.From(origEventMap).To(amEventMap);
 
-        var pluginIds = origEventMap.Events.SelectMany(e => e.Value.Plugins).ToList().Distinct().ToList();                       
+        var pluginIds = origEventMap.Events.SelectMany(e => e.Value.Plugins).Distinct().ToList();                       
         amEventMap.SupportedPluginIds.Clear();
         amEventMap.SupportedPluginIds.AddRange(pluginIds);
 

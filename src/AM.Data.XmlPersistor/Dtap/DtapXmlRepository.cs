@@ -27,7 +27,7 @@ namespace BraviDor.Data.XmlPersistor.Dtap
             var environment = new Entities.Environment();
             BusinessObjectsMapper.ObjectMapper.From(amEnvironment).To(environment);
 
-            var cloneDetails = ((IClonableObject)amEnvironment).CloneDetails;
+            var cloneDetails = amEnvironment.CloneDetails;
             if (cloneDetails is { IsClone: true })
             {
                 _manager.CopyEnvironmentFiles(cloneDetails.OriginalObject.Id, environment);

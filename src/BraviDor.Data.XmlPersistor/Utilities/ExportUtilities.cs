@@ -18,8 +18,7 @@ namespace BraviDor.Data.XmlPersistor.Utilities
             byte[] serializedExportObject;
             try
             {
-                CancellationToken cancellationTokenStub = default(CancellationToken);
-                await Task.Run(() => manager.ExportData(objectToExport, tempExportFilePath, cancellationTokenStub, includeMedia, new AMProgress()), cancellationTokenStub);
+                await Task.Run(() => manager.ExportData(objectToExport, tempExportFilePath, CancellationToken.None, includeMedia, new AMProgress()), CancellationToken.None);
                 serializedExportObject = File.ReadAllBytes(tempExportFilePath);
             }
             finally

@@ -1,7 +1,6 @@
 using BraviDor.Data.BusinessObjects;
 using BraviDor.Data.BusinessObjects.Cache;
 using BraviDor.Data.Domain.Models.Environment;
-using BraviDor.Data.Types;
 using EnvironmentDataManager = AM.Data.Manager.Environments.EnvironmentDataManager;
 
 namespace BraviDor.Data.XmlPersistor.Dtap.Utilities
@@ -28,7 +27,7 @@ namespace BraviDor.Data.XmlPersistor.Dtap.Utilities
 
         private IEnumerable<IDomainItem> GetEnvironments()
         {
-            return _manager.Environments.Select(e => new AmDomainItem(new Placeholder((IAMObject)e), 
+            return _manager.Environments.Select(e => new AmDomainItem(new Placeholder(e), 
                 new Criteria(typeof(AmEnvironment), e.Id.ToString(), e.Id.ToString()))).ToList();
         }
 
