@@ -40,10 +40,10 @@ namespace BraviDor.Data.XmlPersistor.Utilities.Package
 
         private void MovePackageFiles(AmPackage package)
         {
-            var originEnvironment = package.CloneDetails.OriginEnvironment.Id;
+            var originEnvironmentId = package.CloneDetails.OriginEnvironment.Id;
 
-            MoveFiles(package.Id, originEnvironment);
-            MoveActionItems(package.Id, originEnvironment);
+            MoveFiles(package.Id, originEnvironmentId);
+            MoveActionItems(package.Id, originEnvironmentId);
         }
 
         private static void SavePackageIcon(AmPackage package, Data.Package packageEntity)
